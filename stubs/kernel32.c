@@ -1,0 +1,65 @@
+/* Stand-in for the Windows kernel32.dll functions that SourceRemoval calls (CreateFile,
+   SetFileInformationByHandle), for the programs run under Mono on Linux. The file is opened
+   through Mono's own file layer, so the handle works with FileStream as on Windows; marking it
+   for deletion unlinks the opened file. */
+#include <stdint.h>
+#include <stdio.h>
+#include <string.h>
+#include <unistd.h>
+
+typedef struct _MonoObject MonoObject;
+extern void *mono_get_corlib(void);
+extern void *mono_domain_get(void);
+extern void *mono_class_from_name(void *image, const char *space, const char *name);
+extern void *mono_method_desc_new(const char *name, int include_namespace);
+extern void *mono_method_desc_search_in_class(void *desc, void *klass);
+extern void mono_method_desc_free(void *desc);
+extern void *mono_string_new_utf16(void *domain, const uint16_t *text, int32_t len);
+extern MonoObject *mono_runtime_invoke(void *method, void *obj, void **params, MonoObject **exc);
+extern void *mono_object_unbox(MonoObject *obj);
+
+#define INVALID_HANDLE ((intptr_t)-1)
+
+intptr_t CreateFileW(const uint16_t *path, uint32_t access, uint32_t share, void *security,
+                     uint32_t creation, uint32_t flags, void *tmpl)
+{
+  static void *open;
+  if (!open) {
+    void *desc = mono_method_desc_new(":Open(string,System.IO.FileMode,System.IO.FileAccess,System.IO.FileShare,System.IO.FileOptions,System.IO.MonoIOError&)", 1);
+    open = mono_method_desc_search_in_class(desc, mono_class_from_name(mono_get_corlib(), "System.IO", "MonoIO"));
+    mono_method_desc_free(desc);
+    if (!open) return INVALID_HANDLE;
+  }
+  int32_t len = 0;
+  while (path[len]) len++;
+  /* GENERIC_READ / GENERIC_WRITE map to FileAccess.Read (1) / Write (2); the Win32 creation
+     disposition 1..5 maps onto FileMode CreateNew, Create, Open, OpenOrCreate, Truncate. */
+  int32_t mode = creation == 1 ? 1 : creation == 2 ? 2 : creation == 3 ? 3 : creation == 4 ? 4 : 5;
+  int32_t fileAccess = ((access & 0x80000000u) ? 1 : 0) | ((access & 0x40000000u) ? 2 : 0);
+  int32_t fileShare = (int32_t)(share & 7), options = 0, error = 0;
+  if (!fileAccess) fileAccess = 1;
+  void *args[] = { mono_string_new_utf16(mono_domain_get(), path, len), &mode, &fileAccess, &fileShare, &options, &error };
+  MonoObject *exc = NULL;
+  MonoObject *result = mono_runtime_invoke(open, NULL, args, &exc);
+  if (exc || !result || error) return INVALID_HANDLE;
+  return *(intptr_t *)mono_object_unbox(result);
+}
+
+intptr_t CreateFile(const uint16_t *path, uint32_t access, uint32_t share, void *security,
+                    uint32_t creation, uint32_t flags, void *tmpl)
+{
+  return CreateFileW(path, access, share, security, creation, flags, tmpl);
+}
+
+/* Only class 4 (FileDispositionInfo) is known: DeleteFile removes the file the handle has open;
+   Mono's file handles are the file descriptors. */
+int SetFileInformationByHandle(intptr_t handle, int infoClass, const int32_t *info, uint32_t size)
+{
+  char link[64], target[4096];
+  if (infoClass != 4 || size < 4 || !info[0]) return 0;
+  snprintf(link, sizeof link, "/proc/self/fd/%d", (int)handle);
+  ssize_t n = readlink(link, target, sizeof target - 1);
+  if (n <= 0) return 0;
+  target[n] = 0;
+  return unlink(target) == 0;
+}
