@@ -63,3 +63,19 @@ int SetFileInformationByHandle(intptr_t handle, int infoClass, const int32_t *in
   target[n] = 0;
   return unlink(target) == 0;
 }
+
+/* GlobalMemoryStatusEx from sysinfo(). */
+#include <sys/sysinfo.h>
+typedef struct { uint32_t length, load; uint64_t total, avail, pageTotal, pageAvail, virtualTotal, virtualAvail, extended; } MemoryStatus;
+int GlobalMemoryStatusEx(MemoryStatus *status)
+{
+  struct sysinfo info;
+  if (sysinfo(&info) != 0) return 0;
+  status->total = (uint64_t)info.totalram * info.mem_unit;
+  status->avail = (uint64_t)(info.freeram + info.bufferram) * info.mem_unit;
+  status->pageTotal = status->total + (uint64_t)info.totalswap * info.mem_unit;
+  status->pageAvail = status->avail + (uint64_t)info.freeswap * info.mem_unit;
+  status->virtualTotal = status->virtualAvail = (uint64_t)1 << 47;
+  status->load = status->total ? (uint32_t)(100 - status->avail * 100 / status->total) : 0;
+  return 1;
+}
