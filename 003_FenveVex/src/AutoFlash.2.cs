@@ -82,113 +82,7 @@ internal partial class AutoFlash : Form
         Controls.Add(chipChoices); Controls.Add(interfaceChoices);
         dna = new TextBox(); dna.SetBounds(26, 255, 705, 45); dna.ReadOnly = true; dna.TextAlign = HorizontalAlignment.Center; dna.Font = new Font("Consolas", 22F); Controls.Add(dna);
         choose = new SoftButton { Text = "开始烧录", Enabled = false };
-        choose.SetBounds(26, 318, 445, 45); choose.Click += async delegate
-        {
-            // While a close has been requested during flashing, this button acts as cancel rather
-            // than starting a new write.
-            if (flashCloseRequested) {
-                CancelWrite();
-                return;
-            }
-            if (busy) return;
-
-            string source;
-            // With no usable chosen file, firmware.bin beside the executable is used; without it
-            // the click ends without changing any flags.
-            if (string.IsNullOrWhiteSpace(selectedFirmwarePath) || !File.Exists(selectedFirmwarePath)) {
-                source = Path.Combine(Application.StartupPath, "firmware.bin");
-                if (!File.Exists(source)) {
-                    state.Text = "请先选择固件 .bin。"; return;
-                }
-            } else source = selectedFirmwarePath;
-
-            byte[] expected;
-            // The DNA text is parsed before busy is set, so a malformed DNA returns early and
-            // leaves the form idle.
-            try {
-                expected = DnaCrc16.Bytes(dna.Text);
-            } catch {
-                state.Text = "DNA 格式不正确，请核对后重新读取。";
-                return;
-            }
-
-            string device;
-            try {
-                busy = true;
-                flashing = true;
-                burnProgress.Value = 0;
-                SetBurnStage("正在重新确认 DNA", 0);
-                Note("烧录前校验：" + dna.Text);
-                // The DNA is read again from the board right before writing, because the board may
-                // have been swapped since the last read. If it changed, a DnaTransitionException
-                // jumps to its handler before flash-device.js is started, so nothing is written.
-                device = await RequireCurrentDnaAsync(expected, "烧录时 DNA 已变化，未写入固件；设备 DNA：{0}，安全密钥：{1}");
-                var progress = new Progress<string>(line => {
-                    // The failure marker is tested on the raw line before JSON parsing, so a
-                    // failure is caught whether or not the line is JSON.
-                    bool operationFailed = FailureMarkerPattern.IsMatch(line);
-                    string cleanLine;
-                    int stageProgress;
-                    try {
-                        var progressStatus = Json(line);
-                        var percent = progressStatus.Value<int?>("programPercent");
-                        // Reported percentages are clamped to the bar's range before assignment,
-                        // because ProgressBar.Value throws outside Minimum..Maximum. For example,
-                        // 120 becomes 100 and -5 becomes 0.
-                        if (percent.HasValue) burnProgress.Value = Math.Max(burnProgress.Minimum, Math.Min(burnProgress.Maximum, percent.Value));
-                        cleanLine = CleanProgressLine(progressStatus.Value<string>("phase"), percent);
-                        stageProgress = percent.HasValue ? percent.Value : burnProgress.Value;
-                    } catch {
-                        cleanLine = CleanProgressLine(line, null);
-                        stageProgress = burnProgress.Value;
-                    }
-                    if (!string.IsNullOrWhiteSpace(cleanLine)) {
-                        Note(cleanLine);
-                        SetBurnStage(cleanLine, stageProgress);
-                    }
-                    if (operationFailed) toolFailed = true;
-                });
-                state.Text = "正在烧录，请勿拔电。";
-                int code = await RunToolAsync("flash-device.js", new[] { "--file", source, "--adapter", adapter, "--device-code", device }, progress);
-                // A zero exit code alone does not count as success; a failure marker seen in any
-                // progress line also fails the run.
-                bool ok = code == 0 && !toolFailed;
-                if (ok) {
-                    burnProgress.Value = burnProgress.Maximum;
-                    SetBurnStage("烧录完成", 100);
-                }
-                if (!ok) Failure("烧录失败", () => { });
-                else if (!sourceDeletionAuthorized || deleteSource.Checked) {
-                    if (deleteSource.Checked && File.Exists(source)) {
-                        try { File.Delete(source); Note("固件已删除：" + Path.GetFileName(source)); }
-                        catch { Note("烧录成功，但删除固件失败。"); }
-                        // The selection is cleared after deleting, so the next click falls back to
-                        // firmware.bin in the startup folder instead of a path that no longer
-                        // exists.
-                        firmwareName.Text = "尚未选择 .bin 固件"; selectedFirmwarePath = ""; choose.Enabled = false;
-                    }
-                    state.Text = "烧录成功，请移除板子。";
-                } else {
-                    deletionAuthorized = false; key = "";
-                    state.Text = "烧录成功。已保留固件；如要删除，请勾选我同意删除固件。";
-                }
-            } catch (DnaTransitionException ex) {
-                // toolFailed is cleared on every abort path because the progress callback may have
-                // set it during this run.
-                toolFailed = false;
-                state.Text = "烧录被中止，未写入固件。";
-                Note(ex.Message);
-                AttemptHandler.Warn(this, ex.Message, "烧录中止", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            } catch { toolFailed = false; Failure("烧录异常", () => { }); }
-            finally {
-                // These resets run on every exit path, so the button and the close guard are never
-                // left in the flashing state.
-                busy = false;
-                flashing = false;
-                flashCloseRequested = false;
-                choose.Text = "开始烧录";
-            }
-        };
+        choose.SetBounds(26, 318, 445, 45); choose.Click += async delegate { await StartBurn(); };
         Controls.Add(choose);
 
         pickFirmware = new SoftButton(); pickFirmware.Text = "选择固件";
@@ -208,39 +102,10 @@ internal partial class AutoFlash : Form
         copy = new SoftButton { Text = "复制 DNA", Enabled = false };
         copy.SetBounds(484, 318, 247, 45); copy.Click += delegate { try { Clipboard.SetText(dna.Text); } catch (Exception ex) { Note(ex.Message); } }; Controls.Add(copy);
         read = new SoftButton(); read.Text = "读取 DNA"; read.SetBounds(26, 380, 165, 36);
-        read.Click += async delegate {
-            // The read button doubles as cancel while a read is running.
-            if (readingDna) { CancelDnaRead(); return; }
-            if (busy) return;
-            readCancel = new System.Threading.CancellationTokenSource();
-            burnProgress.Value = 0;
-            SetBurnStage("正在读取 DNA", 0);
-            // Clearing ready, DNA and buttons first keeps a stale DNA from being flashed if this
-            // read fails.
-            ready = false; choose.Enabled = false; copy.Enabled = false; state.Text = "正在读取 DNA…"; dna.Text = ""; currentDna = "";
-            readingDna = true; read.Text = "取消";
-            ChipSelection? manualChip = SelectedChip.HasValue ? SelectedChip : null;
-            AdapterSelection? manualAdapter = SelectedPort;
-            try {
-                finalInfo = null;
-                adapter = manualAdapter.HasValue ? manualAdapter.Value.Path : null; chip = null;
-                Note(manualAdapter.HasValue ? "读取端口：" + manualAdapter.Value.Label : "读取端口：自动识别");
-                await ReadDnaAsync(readCancel.Token, manualChip, manualAdapter);
-                // The "cannot connect" message appears only when nothing was read and no retry is
-                // scheduled, so it does not overwrite a retry message.
-                if (!ready && dna.TextLength == 0 && retryAt <= DateTime.UtcNow) {
-                    state.Text = "无法连接在线设备，请取出板子后点击读取 DNA。";
-                    Note("读取失败：PORT_NOT_FOUND — 无法连接在线设备。");
-                }
-            } catch (OperationCanceledException) when (readCancel != null && readCancel.IsCancellationRequested) {
-                ready = false; choose.Enabled = false; copy.Enabled = false; dna.Text = ""; currentDna = "";
-                state.Text = "已取消读取 DNA。"; Note("用户已取消读取。");
-            } catch { Failure("读取失败，请重试。", () => {}); }
-            finally { readingDna = false; readCancel = null; read.Text = "读取 DNA"; if (closeAfterRead) Close(); }
-        }; Controls.Add(read);
+        read.Click += dc; Controls.Add(read);
         driver = new SoftButton { Text = "手动安装驱动（打开安装程序）" };
         driver.SetBounds(203, 380, 346, 36);
-        driver.Click += async delegate { if (!busy) await RunToolAsync("install-driver.js"); };
+        driver.Click += dd;
         Controls.Add(driver);
         cancel = new SoftButton { Text = "取消烧录", Enabled = false };
         cancel.SetBounds(561, 380, 170, 36);
@@ -260,47 +125,17 @@ internal partial class AutoFlash : Form
         deleteSource.CheckedChanged += delegate { deletionAuthorized = deleteSource.Checked; };
         speedDriver = new SoftButton { Text = "自动打测速驱动" };
         speedDriver.SetBounds(26, 530, 227, 36);
-        speedDriver.Click += async delegate { if (busy) return; busy = true; state.Text = "正在打开“始邦升级工具”驱动安装工具。"; try { await RunToolAsync("install-speed-driver.js"); } finally { busy = false; } };
+        speedDriver.Click += delegate { SizeRetestFwd(); };
         Controls.Add(speedDriver);
         speedRun = new SoftButton { Text = "点击测速" };
         speedRun.SetBounds(265, 530, 227, 36);
-        speedRun.Click += async delegate {
-            if (readingDna) return;
-            if (busy) {
-                // A second click during monitoring cancels it. Other busy operations just ignore
-                // the click.
-                if (speedMonitoring) speedCancel.Cancel();
-                return;
-            }
-            speedReportPath = null;
-            busy = true;
-            state.Text = "正在打开 CH340 测速程序并监听测速口的 DTR/RTS。";
-            try {
-                speedCancel = new System.Threading.CancellationTokenSource();
-                speedMonitoring = true;
-                speedRun.Text = "停止测速";
-                // The monitor gets a 1200-second (20-minute) limit; the desktop variant below uses
-                // 300 seconds (5 minutes).
-                int code = await RunToolAsync("speed-test-monitor.js", new[] { "--timeout-seconds", "1200" }, null, speedCancel.Token);
-                state.Text = code == 0 ? "测速完成，请在测速程序中查看结果。" : "未完成自动监听，请按屏幕提示手动确认测速口。";
-            } catch (OperationCanceledException) {
-                state.Text = "测速监听已取消。";
-            } catch { state.Text = "无法监听测速口，请确认已安装始邦升级工具。"; }
-            finally { busy = false; speedMonitoring = false; speedCancel = null; UpdateSpeedActions(); }
-        };
+        speedRun.Click += delegate { SizeRetestRev(); };
         Controls.Add(speedRun);
         speedDesktop = new SoftButton { Text = "测速发到桌面" };
         speedDesktop.SetBounds(504, 530, 227, 36);
-        speedDesktop.Click += async delegate {
-            // While any operation is busy, this button only cancels its own run, if one is active.
-            if (busy || speedMonitoring) { if (speedDesktopCancel != null) speedDesktopCancel.Cancel(); return; }
-            speedDesktopCancel = new System.Threading.CancellationTokenSource(); busy=true; speedDesktop.Text="取消测速"; state.Text="正在打开测速程序并监听测速口的 DTR/RTS。";
-            try { await RunToolAsync("speed-test-monitor.js", new[]{"--desktop","--directory",Path.Combine(OutputFolder.GetDesktopPath(),"测速"),"--timeout-seconds","300"}, null, speedDesktopCancel.Token); state.Text="测速完成，请在测速程序中查看结果。"; }
-            catch (OperationCanceledException) { state.Text="测速已取消。"; }
-            catch { state.Text="无法监听测速口，请确认已安装始邦升级工具。"; }
-            finally { busy=false; speedDesktopCancel=null; speedDesktop.Text="测速发到桌面"; }
-        }; Controls.Add(speedDesktop);
+        speedDesktop.Click += delegate { SizeRetestRand(); }; Controls.Add(speedDesktop);
         rescue.SetBounds(26, 578, 705, 36); rescue.Text = "刷入救援固件"; rescue.Enabled = false;
+        rescue.Click += delegate { SizeRescue(); };
         Controls.Add(rescue);
         rescueChoices.SetBounds(26, 622, 705, 40);
         rescueChoices.Controls.Add(new Label { Text = "救命固件", AutoSize = true, Location = new Point(8, 10) });
@@ -386,6 +221,7 @@ internal partial class AutoFlash : Form
         // Bringing the fill-docked log to the front makes docking lay it out last, so it takes the
         // space left after the progress frame.
         log.BringToFront();
+        copyLog.Click += delegate { ReturnToActivation(); };
         copyLog.Text = "返回激活界面"; copyLog.Dock = DockStyle.None; copyLog.Size = new Size(84, 22); copyLog.Font = Font; copyLog.Padding = Padding.Empty;
         copyLog.FlatStyle = FlatStyle.Flat; copyLog.BackColor = Color.FromArgb(35, 25, 29); copyLog.ForeColor = Color.White;
         SoftButton logCopyButton = new SoftButton { Text = "复制日志", Size = new Size(84, 22), Font = Font, FlatStyle = FlatStyle.Flat, BackColor = copyLog.BackColor, ForeColor = copyLog.ForeColor, Padding = Padding.Empty };
@@ -503,19 +339,13 @@ internal partial class AutoFlash : Form
             Name = "secondary-optimizer", Text = "副机优化", AccessibleName = "打开副机优化",
             Font = new Font(Font.FontFamily, 10F, FontStyle.Bold)
         };
-        secondaryOptimizer.GreenAccent = true;
+        ((SoftButton)secondaryOptimizer).GreenAccent = true;
         secondaryOptimizer.BackColor = Color.FromArgb(7, 160, 80); secondaryOptimizer.ForeColor = Color.White;
         secondaryOptimizer.FlatStyle = FlatStyle.Flat; secondaryOptimizer.FlatAppearance.BorderSize = 0;
         secondaryOptimizer.Cursor = Cursors.Hand; secondaryOptimizer.FlatAppearance.MouseOverBackColor = Color.FromArgb(6, 143, 71);
         controlsViewport.Controls.Add(secondaryOptimizer);
         speedRun.Font = secondaryOptimizer.Font; speedRun.FlatAppearance.BorderSize = 0; speedRun.Cursor = Cursors.Hand;
-        secondaryOptimizer.Click += async delegate {
-            if (busy) return;
-            busy = true;
-            state.Text = "正在打开副机优化。";
-            try { await RunToolAsync("secondary-driver.js"); }
-            finally { busy = false; }
-        };
+        secondaryOptimizer.Click += delegate { ManualSecondaryOptimizer(); };
         UpdateDnaButtonColor();
         speedPortStatus = new SoftStatusLabel(); speedPortStatus.Text = "测速口：检测中…"; speedPortStatus.Font = new Font(Font.FontFamily, 9F);
         speedPortStatus.ForeColor = Color.FromArgb(75,85,79);
@@ -523,22 +353,10 @@ internal partial class AutoFlash : Form
         LayoutLowerSections();
         // Port polling is skipped while busy so the probe never opens a port that a running tool
         // is using.
-        speedPortTimer = new Timer(); speedPortTimer.Interval = 150; speedPortTimer.Tick += async delegate {
-            if (busy) return;
-            var ports = await IdentifyPortsAsync(false); string path = null; var detail = ports.mapping == null ? "未检测到" : ports.mapping.GetProperty("speedPortName").GetString();
-            try { path = ports.mapping == null ? null : ports.mapping.GetProperty("speedPortPath").GetString(); } catch { }
-            if (!string.IsNullOrWhiteSpace(path)) {
-                // Opening the port at 115200 baud, then closing it at once, tests that it can
-                // really be opened. UnauthorizedAccessException here means another process holds
-                // it.
-                try { using (var p = new System.IO.Ports.SerialPort(path, 115200)) { p.Open(); detail += "，已监听，可正常工作"; } }
-                catch (Exception ex) { detail += "，" + (ex is UnauthorizedAccessException ? "仍被占用" : "无法实际监听"); }
-            }
-            speedPortStatus.Text = "测速口：" + detail;
-        };
-        Shown += async delegate { speedPortTimer.Start(); await RefreshDriverStateAsync(); };
-        driverStateTimer = new Timer(); driverStateTimer.Interval = 2000; driverStateTimer.Tick += async delegate { await RefreshDriverStateAsync(); };
-        Activated += async delegate { await RefreshDriverStateAsync(); };
+        speedPortTimer = new Timer(); speedPortTimer.Interval = 150; speedPortTimer.Tick += delegate { SpeedPortMonitorTick(); };
+        Shown += async delegate { speedPortTimer.Start(); await RefreshSpeedPort(); };
+        driverStateTimer = new Timer(); driverStateTimer.Interval = 2000; driverStateTimer.Tick += async delegate { await RefreshSpeedPort(); };
+        Activated += async delegate { await RefreshSpeedPort(); };
         // A fresh GUID in "N" format (32 hex digits, no dashes) gives each window its own
         // extraction folder, so two running copies never extract over each other's files.
         root = Path.Combine(Path.GetTempPath(), "DmaAuto-" + Guid.NewGuid().ToString("N"));
@@ -561,8 +379,8 @@ internal partial class AutoFlash : Form
         }
         // The 15-second auto-read runs only when idle, with no DNA ready and any retry time
         // passed.
-        timer = new Timer(); timer.Interval = 15000; timer.Tick += delegate { if (!busy && !ready && retryAt <= DateTime.UtcNow) ReadDna(); };
-        Shown += delegate { ReadDna(); };
+        timer = new Timer(); timer.Interval = 15000; timer.Tick += delegate { TimerTick(); };
+        Shown += delegate { ResumeTick(); };
         FormClosing += delegate(object sender, FormClosingEventArgs e) {
             // Closing during a read is turned into a cancel plus a deferred close. During any
             // other busy operation, closing is refused so a write is never cut off.

@@ -60,78 +60,6 @@ partial class AutoFlash : Form
     }
 
     /// <summary>
-    /// Scans for the burn adapter off the UI thread, then re-checks disposal and flashing, because
-    /// either can change during the await. A new adapter placement clears the old DNA and reads
-    /// again after 600 ms.
-    /// </summary>
-    private async Task RefreshDeviceConnections()
-    {
-        if (flashing)
-        {
-            return;
-        }
-        string placement = await Task.Run(delegate { return BurnPlacement(); });
-        if (IsDisposed || flashing)
-        {
-            return;
-        }
-
-        if (placement == "")
-        {
-            burnPortConnected = false;
-            wechatTimer.Enabled = false;
-            ready = false;
-            key = "";
-            dna.Clear();
-            // While a retry signal is pending, the retry time is kept so an unplug does not cancel
-            // the scheduled retry.
-            if (!retrySignalSeen)
-            {
-                retryAt = DateTime.MinValue;
-                UpdateDnaButtonColor();
-            }
-        }
-        else
-        {
-            burnPortConnected = true;
-            UpdateDnaButtonColor();
-            if (placement != lastBurnPlacement)
-            {
-                lastBurnPlacement = placement;
-                ready = false;
-                key = "";
-                dna.Clear();
-                retryAt = DateTime.MinValue;
-                Note("发现已插入的烧录板。");
-                await Task.Delay(600);
-                if (IsDisposed || flashing)
-                {
-                    return;
-                }
-                StartRead(false);
-            }
-            else if (!ready && !readingDna && cancelNotBefore <= DateTime.Now && DateTime.Now >= retryAt)
-            {
-                StartRead(false);
-            }
-        }
-    }
-
-    private async Task RefreshSpeedPort()
-    {
-        if (IsDisposed || speedReading)
-        {
-            return;
-        }
-        string port = await Task.Run(delegate { return MeasurementPort(); });
-        if (!IsDisposed)
-        {
-            speedPortStatus.Text = port == "" ? "测速口未连接" : "测速口已找到：" + port;
-            speedPortStatus.BackColor = port == "" ? System.Drawing.Color.FromArgb(255, 242, 239) : System.Drawing.Color.FromArgb(232, 246, 237);
-        }
-    }
-
-    /// <summary>
     /// Lays out all controls at the current scale. The arrangingLayout flag stops re-entry from
     /// resize events raised by the layout itself. Scrolling resets to the top during placement and
     /// is restored afterwards, because SetBounds coordinates are relative to the scrolled origin.
@@ -514,23 +442,13 @@ partial class AutoFlash : Form
         }
     }
 
-    private async Task<bool> StopDnaForAction()
-    {
-        // Driver/speed operations are chosen explicitly; never kill those
-        // child processes merely because an automatic DNA read is active.
-        if (readingDna)
-        {
-            CancelDnaRead();
-        }
-        return true;
-    }
     private async Task SpeedAction(int action)
     {
         if (!await StopDnaForAction())
         {
             return;
         }
-        await RunSpeedAction(action);
+        await RunSpeedTool(action);
     }
 
     /// <summary>
@@ -847,7 +765,7 @@ partial class AutoFlash : Form
         }
         try
         {
-        string output = await Backend(script, true);
+        string output = await FlashWithRecovery(script);
         bool cancelled = false;
         for (int attempt = 1; attempt <= 2; attempt++)
         {
@@ -929,7 +847,7 @@ partial class AutoFlash : Form
     /// with exit code 0, and finally a non-zero exit. The first check that matches decides the
     /// result.
     /// </summary>
-    private Task<string> Backend(string script, bool write)
+    private Task<string> LoaderBackend(string script, bool write)
     {
         ProcessStartInfo i = new ProcessStartInfo(
             IoPath.Combine(root, "openFPGALoader.exe"),
@@ -1027,50 +945,6 @@ partial class AutoFlash : Form
 
         done.SetResult(text);
         return done.Task;
-    }
-
-    /// <summary>
-    /// This is the periodic state check. It is skipped while flashing or while another non-read job
-    /// is busy. If not yet ready, it starts a DNA read when the cancel cool-down and retry time
-    /// have passed. If ready, it requires exactly one matching adapter and a known chip.
-    /// </summary>
-    private async Task Tick(bool force)
-    {
-        // Keep hardware/state checks separate from DNA parsing.
-        if (flashing || (busy && !readingDna) || (!force && readCancelled)) return;
-        if (hardwareModeCancelled)
-        {
-            try { await Task.Delay(DateTime.UtcNow - hardwareModeCancelledAt); }
-            catch (TaskCanceledException) { return; }
-            hardwareModeCancelled = false;
-            if (!busy) StartRead(false);
-            return;
-        }
-        bool alreadyReady = ready;
-        if (!alreadyReady)
-        {
-            if (DateTime.Now < cancelNotBefore) return;
-            if (!force && DateTime.Now < retryAt) return;
-            StartRead(false);
-            return;
-        }
-        List<Device> ds = ChosenDevices();
-        // Zero or several adapters make the target ambiguous. Readiness is dropped and retryAt is
-        // set to MaxValue, so no automatic read restarts until something resets it.
-        if (ds.Count != 1 || chip == 0)
-        {
-            ready = false;
-            state.Text = "待固件写入…";
-            hardware.Text = ds.Count == 0 ? "缺少烧录口" : "烧录口过多 " + ds.Count;
-            key = "";
-            dna.Clear();
-            choose.Enabled = copy.Enabled = false;
-            retryAt = DateTime.MaxValue;
-            Note(hardware.Text);
-            return;
-        }
-        state.Text = "设备已就绪";
-        hardware.Text = ds[0].Product;
     }
 
     /// <summary>

@@ -27,15 +27,6 @@ internal partial class AutoFlash : Form {
    // The extracted image is checked against the chip ID it was looked up for. A mismatched entry
    // in rescue.zip therefore stops the process before anything is written.
    using(Stream s=Assembly.GetExecutingAssembly().GetManifestResourceStream("rescue.zip")) using(ZipArchive z=new ZipArchive(s)){ZipArchiveEntry e=z.GetEntry(name);if(e==null)throw new Exception("内置救命固件缺失。");using(Stream f=e.Open())using(MemoryStream m=new MemoryStream()){f.CopyTo(m);byte[] data=m.ToArray();if(FirmwareChip(data)!=(id&0x0fffffff))throw new Exception("内置救命固件型号不匹配，已停止。");return data;}}}
- async Task RescueFlash(){
-   string path=Path.Combine(Path.GetTempPath(),"自动烧录_救命_"+DateTime.Now.ToString("yyyyMMddHHmmss")+".bin");
-   byte[] data=RescueData(chip);
-   await Task.Run(()=>{using(FileStream stream=File.Create(path))stream.Write(data,0,data.Length);Flash(path,false,false);}); }
- async Task FinishCloudSession(){
-   if(currentDna==null||chip==0)return;
-   VerificationServer server=null;
-   try{server=VerificationServer.StartFromAppSetting();}catch(UnauthorizedAccessException e){throw new Exception("云端校验服务需要管理员权限。请关闭软件后右键「以管理员身份运行」。",e);}
-   using(server){ string result=await Task.Run(()=>VerificationClient.Report("finish",currentDna,Model(chip).ToUpper())); Note("云端校验完成 "+result); }}
  static uint RescueTarget(int choice,uint actual){
    // Slot 0 is filled with the detected chip, so choice 0 always means "whatever is attached". The
    // remaining slots must still equal the actual chip, otherwise nothing is flashed.
@@ -50,40 +41,11 @@ internal partial class AutoFlash : Form {
  /// was authorized and an attempt was made.
  /// </summary>
  static bool ShouldRemoveSource(bool authorized,bool attempted,bool cancelled){return authorized&&attempted;}
- async Task SelectAndFlash(){
-   string path;
-   if(selectedFirmwarePath!=null){path=selectedFirmwarePath;if(!File.Exists(path))throw new Exception("所选固件 BIN 不存在");}
-   else{
-    var uiReady=new TaskCompletionSource<bool>();
-    // Completion fires on Shown or immediately if the handle already exists, and TrySetResult
-    // makes a double signal harmless. The file dialog needs a shown owner window.
-    EventHandler shown=delegate{uiReady.TrySetResult(true);};BeginInvoke(new MethodInvoker(delegate{Shown+=shown;if(Created)uiReady.TrySetResult(true);}));
-    using(CancellationTokenSource uiCancel=new CancellationTokenSource()){
-     Task firstFrame=await Task.WhenAny(uiReady.Task,Task.Delay(5000,uiCancel.Token));
-     // The Delay task is cancelled so the 5-second timer doesn't keep running after the UI became
-     // ready.
-     uiCancel.Cancel();try{await Task.Delay(1);}catch(TaskCanceledException){}
-     if(firstFrame!=uiReady.Task){BeginInvoke(new MethodInvoker(delegate{state.Text="无法打开文件选择器：界面启动超时。";}));throw new Exception("界面启动超时，无法打开文件选择器。");}}
-    string directory=API.BIN(),b="";
-    BeginInvoke(new MethodInvoker(delegate{
-    // The dialog runs on the UI thread via BeginInvoke while this method polls b. If nothing is
-    // picked, b stays empty.
-    using(OpenFileDialog d=new OpenFileDialog()){d.Filter="BIN 固件 (*.bin)|*.bin";d.Title="选择固件";d.InitialDirectory=directory;d.Multiselect=false;if(d.ShowDialog(this)==DialogResult.OK)b=d.FileName;}}));
-    // The loop polls at 100 ms for up to 600 rounds, about 60 seconds. After that an unchosen file
-    // is treated as a cancel.
-    for(int i=0;i<600&&b.Length==0;i++)await Task.Delay(100);
-    path=b;
-    if(path.Length==0){state.Text="已取消选择";return;}
-    // Directory must end in a backslash for this comparison, since the directory name gets "\\"
-    // appended. Files in subfolders are rejected.
-    if(Path.GetDirectoryName(path)+"\\"!=directory)throw new Exception("固件必须放在 bin 文件夹。");}
-   flashing=true;Flash(path,true,deletionAuthorized);
- }
  async Task ManualDriver(){
   // When idle and ready, this path only reinstalls the driver and keeps the current chip state.
   // Otherwise the DNA, chip and log are cleared first.
-  if(ready&&!(busy&&flashing)){busy=true;try{state.Text="USB";dna.Text="";var d=await Task.Run<List<Device>>(new Func<List<Device>>(Devices));var c=d.Count>0?d[0]:null;if(c!=null){Note("USB VID_"+c.Key.Substring(8,4)+" PID_"+c.Key.Substring(17,4));if(c.Adapter!=""&&c.NeedsDriver)Note("USB驱动 "+c.Adapter.Split('|')[0]);}await Install(c,true);}finally{busy=false;Mode();}return;}
-  state.Text="USB";dna.Text="";try{ready=false;choose.Visible=false;rescue.Visible=false;currentDna=null;chip=0;log.Clear();ResetDnaButtonColor();var devices=await Task.Run<List<Device>>(new Func<List<Device>>(Devices));var c=devices.Count>0?devices[0]:null;if(c!=null){Note("USB VID_"+c.Key.Substring(8,4)+" PID_"+c.Key.Substring(17,4));if(c.Adapter!=""&&c.NeedsDriver)Note("USB驱动 "+c.Adapter.Split('|')[0]);}await Install(c,true);state.Text="";}catch(Exception e){state.Text=e.Message;}}
+  if(ready&&!(busy&&flashing)){busy=true;try{state.Text="USB";dna.Text="";var d=await Task.Run<List<Device>>(new Func<List<Device>>(Devices));var c=d.Count>0?d[0]:null;if(c!=null){Note("USB VID_"+c.Key.Substring(8,4)+" PID_"+c.Key.Substring(17,4));if(c.Adapter!=""&&c.NeedsDriver)Note("USB驱动 "+c.Adapter.Split('|')[0]);}await InstallDriver(c,true);}finally{busy=false;Mode();}return;}
+  state.Text="USB";dna.Text="";try{ready=false;choose.Visible=false;rescue.Visible=false;currentDna=null;chip=0;log.Clear();UpdateDnaButtonColor();var devices=await Task.Run<List<Device>>(new Func<List<Device>>(Devices));var c=devices.Count>0?devices[0]:null;if(c!=null){Note("USB VID_"+c.Key.Substring(8,4)+" PID_"+c.Key.Substring(17,4));if(c.Adapter!=""&&c.NeedsDriver)Note("USB驱动 "+c.Adapter.Split('|')[0]);}await InstallDriver(c,true);state.Text="";}catch(Exception e){state.Text=e.Message;}}
  async Task InstallDriver(Device d,bool manual){
   try{
    if(d==null){state.Text="";Note("未检测到USB");return;}
@@ -177,7 +139,6 @@ internal partial class AutoFlash : Form {
    {bool invalid=false;try{FirmwareChip(new byte[]{1,2,3,4});}catch{invalid=true;}if(!invalid)throw new Exception("Invalid file accepted");}
    using(Stream s=Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip"))using(ZipArchive z=new ZipArchive(s))if(z.GetEntry("source/bin/openocd.exe")==null)throw new Exception("Payload");
   }
- async void cz(object o,EventArgs x){await SelectAndFlash();}
  void da(object o,EventArgs x){
  if(busy)return;
  using(OpenFileDialog d=new OpenFileDialog()){
@@ -200,26 +161,6 @@ internal partial class AutoFlash : Form {
  void df(object o,EventArgs x){if(keepSource.Checked)ResetDeletionChoice();}
  void dg(object o,EventArgs x){ResetDeletionChoice();}
  void dh(object o,EventArgs x){deletionAuthorized=deleteSource.Checked;}
- async void di(object o,EventArgs x){
-  if(busy){Note("请关闭自动固化后再打开 CKGO 微调。");return;}
-  rescue.Visible=false;
-  await SpeedTools.OpenAsync(this);
- }
- async void dj(object o,EventArgs x){
-  // This only acts while the button shows the activation-code text and is otherwise hidden, which
-  // ignores clicks in any other button state.
-  if(busy||choose.Visible||choose.Text!="获取激活码")return;
-  if(choose.BackColor!=Color.FromArgb(12,128,43)){Note("请先解除自动固化后再激活");return;}
-  try{
-   using(VerificationServer server=VerificationServer.StartFromAppSetting()){
-    string answer=await Task.Run<string>(()=>VerificationClient.RequestActivation(dna.Text));
-    Note("激活服务 "+answer);
-    choose.Text="激活服务已开启";choose.BackColor=Color.FromArgb(12,128,43);
-   }
-  }catch(UnauthorizedAccessException){
-   Note("激活服务需要管理员权限，请关闭软件后右键「以管理员身份运行」。");
-  }catch(Exception ex){Note("激活服务错误："+ex.Message);}
- }
  void dm(object o,EventArgs x){
    Func<string[]> provider=null;
    if(qrWindow!=null&&!qrWindow.IsDisposed){qrWindow.BringToFront();return;}
@@ -229,12 +170,6 @@ internal partial class AutoFlash : Form {
  }
  void dn(object o,EventArgs x){
   CompactTools(!toolsExpanded);
- }
- async void dp(object o,EventArgs x){
-  if(busy){Note("请在空闲时下载固件");return;}
-  try{
-   await OfficialFirmware.Download(this,log);Note("固件目录已打开");
-  }catch(Exception ex){state.Text=ex.Message;Note(ex.Message);}
  }
  void dq(object o,EventArgs x){
   try{FlushNotes(true);if(log.TextLength>0)Clipboard.SetText(log.Text);}

@@ -31,7 +31,7 @@ internal partial class AutoFlash : Form
 
     private async void SizeRescue()
     {
-        await RescueFlash();
+        await AutoRescue();
     }
 
     private async void ReturnToActivation()
