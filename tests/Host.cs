@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Windows.Forms;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>
 /// Starts the built programs the way the README does: the Windows stand-ins of stubs/ on PATH,
 /// and home, temp and registry folders of the test's own, so no test touches this machine's.

@@ -293,7 +293,6 @@ internal partial class AutoFlash : Form
         deletionToggle.Click += delegate { deletionExpanded = !deletionExpanded; LayoutLowerSections(); };
         rescueToggle.Click += delegate { rescueExpanded = !rescueExpanded; LayoutLowerSections(); };
         Resize += delegate { LayoutLowerSections(); };
-        LayoutLowerSections();
         Shown += delegate {
             Rectangle area = Screen.FromControl(this).WorkingArea;
             // On a screen smaller than the set size, the minimum size, size and position are

@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 
 internal static class SecondaryOptimizerEntry
 {
-    internal const string PayloadSha256 = "8d091c3b5764982d29e16d2a367babc03aa64765bffaa5a281338c8ffcc81b10";
+    internal const string PayloadSha256 = BuildInfo.OptimizerSha256;
     private const string ResourceName = "secondary-optimizer.exe";
     private static readonly object gate = new object();
     private static Process active;

@@ -13,7 +13,7 @@ using System.Web.Script.Serialization;
 
 internal static class CloudFlash {
     private sealed class BusyException : Exception {}
-    internal const string Endpoint = "https://flash-service.example/flash/automation/v1/command";
+    internal static readonly string Endpoint = System.Configuration.ConfigurationManager.AppSettings["FlashServiceEndpoint"] ?? "https://flash-service.example/flash/automation/v1/command";
     private static readonly HttpClient client = CreateClient();
     private static readonly SemaphoreSlim serial = new SemaphoreSlim(1, 1);
     private static string workflow, adapter, deviceKey, digest;
