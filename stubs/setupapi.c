@@ -18,8 +18,6 @@ typedef struct { char id[256], service[128], parent[256], desc[256]; unsigned pr
 typedef struct { uint32_t size; uint8_t cls[16]; uint32_t devinst; void *reserved; } DevInfo;
 typedef struct { int count; Device *items; } Set;
 
-static Device *known; static int knownCount;
-
 static void readText(const char *path, char *out, size_t size) {
   out[0] = 0;
   FILE *f = fopen(path, "r");
@@ -109,12 +107,29 @@ static void scanFile(Set *set) {
   fclose(f);
 }
 
-/* Devices keep one number for the process (DevInst), so the cfgmgr32 calls can find them. */
-static uint32_t devinst(Device *d) {
-  for (int i = 0; i < knownCount; i++) if (!strcmp(known[i].id, d->id)) { known[i] = *d; return (uint32_t)i + 1; }
-  known = realloc(known, sizeof(Device) * (knownCount + 1));
-  known[knownCount++] = *d;
-  return (uint32_t)knownCount;
+/* A device's number (DevInst) is a hash of its instance id, so every copy of this library, and
+   every later call, finds the device again, with its current state, by scanning anew. */
+static uint32_t devinst(const char *id) {
+  uint32_t h = 2166136261u;
+  for (; *id; id++) h = (h ^ (uint32_t)toupper((unsigned char)*id)) * 16777619u;
+  return (h & 0x7fffffff) | 1;
+}
+
+static Device parents[64]; static int parentCount;
+
+static int lookup(uint32_t node, Device *out) {
+  Set all = { 0, NULL };
+  int found = 0;
+  scanUsb(&all); scanPci(&all); scanFile(&all);
+  for (int i = 0; i < all.count && !found; i++) if (devinst(all.items[i].id) == node) { *out = all.items[i]; found = 1; }
+  for (int i = 0; i < parentCount && !found; i++) if (devinst(parents[i].id) == node) { *out = parents[i]; found = 1; }
+  free(all.items);
+  return found;
+}
+
+static Device *inSet(Set *set, DevInfo *info) {
+  for (int i = 0; set && i < set->count; i++) if (devinst(set->items[i].id) == info->devinst) return &set->items[i];
+  return NULL;
 }
 
 static int startsWith(const char *id, const uint16_t *enumerator) {
@@ -150,24 +165,25 @@ void *SetupDiGetClassDevs(void *g, const uint16_t *e, void *p, uint32_t f) { ret
 
 int SetupDiEnumDeviceInfo(Set *set, uint32_t index, DevInfo *info) {
   if (!set || index >= (uint32_t)set->count) { errno = 259; return 0; } /* ERROR_NO_MORE_ITEMS */
-  info->devinst = devinst(&set->items[index]);
+  info->devinst = devinst(set->items[index].id);
   return 1;
 }
 
 int SetupDiGetDeviceInstanceIdW(Set *set, DevInfo *info, uint16_t *buffer, uint32_t size, uint32_t *need) {
-  if (!info->devinst || info->devinst > (uint32_t)knownCount) return 0;
-  int n = utf16(known[info->devinst - 1].id, NULL, 0);
+  Device *d = inSet(set, info);
+  if (!d) return 0;
+  int n = utf16(d->id, NULL, 0);
   if (need) *need = (uint32_t)n;
   if ((uint32_t)n > size) return 0;
-  utf16(known[info->devinst - 1].id, buffer, size);
+  utf16(d->id, buffer, size);
   return 1;
 }
 int SetupDiGetDeviceInstanceId(Set *s, DevInfo *i, uint16_t *b, uint32_t z, uint32_t *n) { return SetupDiGetDeviceInstanceIdW(s, i, b, z, n); }
 
 /* SPDRP_DEVICEDESC (0), SPDRP_SERVICE (4) and SPDRP_FRIENDLYNAME (12), as REG_SZ. */
 int SetupDiGetDeviceRegistryPropertyW(Set *set, DevInfo *info, uint32_t property, uint32_t *type, uint8_t *buffer, uint32_t size, uint32_t *need) {
-  if (!info->devinst || info->devinst > (uint32_t)knownCount) return 0;
-  Device *d = &known[info->devinst - 1];
+  Device *d = inSet(set, info);
+  if (!d) return 0;
   const char *value = property == 0 ? d->desc : property == 4 ? d->service : property == 12 ? d->desc : "";
   if (!value[0]) return 0;
   int bytes = utf16(value, NULL, 0) * 2;
@@ -182,27 +198,27 @@ int SetupDiGetDeviceRegistryProperty(Set *s, DevInfo *i, uint32_t p, uint32_t *t
 int SetupDiDestroyDeviceInfoList(Set *set) { if (set) { free(set->items); free(set); } return 1; }
 
 uint32_t CM_Get_Parent(uint32_t *parent, uint32_t node, uint32_t flags) {
-  if (!node || node > (uint32_t)knownCount || !known[node - 1].parent[0]) return 0x0D;
-  Device copy = { 0 };
-  for (int i = 0; i < knownCount; i++) if (!strcmp(known[i].id, known[node - 1].parent)) { *parent = (uint32_t)i + 1; return 0; }
-  snprintf(copy.id, sizeof copy.id, "%s", known[node - 1].parent);
-  *parent = devinst(&copy);
+  Device d, p;
+  if (!lookup(node, &d) || !d.parent[0]) return 0x0D; /* CR_NO_SUCH_DEVNODE */
+  *parent = devinst(d.parent);
+  if (!lookup(*parent, &p) && parentCount < 64) { memset(&parents[parentCount], 0, sizeof(Device)); snprintf(parents[parentCount++].id, sizeof p.id, "%s", d.parent); }
   return 0;
 }
 
 uint32_t CM_Get_Device_IDW(uint32_t node, uint16_t *buffer, uint32_t chars, uint32_t flags) {
-  if (!node || node > (uint32_t)knownCount) return 0x0D;
-  if ((uint32_t)utf16(known[node - 1].id, NULL, 0) > chars) return 0x1A;
-  utf16(known[node - 1].id, buffer, chars);
+  Device d;
+  if (!lookup(node, &d)) return 0x0D;
+  if ((uint32_t)utf16(d.id, NULL, 0) > chars) return 0x1A; /* CR_BUFFER_SMALL */
+  utf16(d.id, buffer, chars);
   return 0;
 }
 uint32_t CM_Get_Device_ID(uint32_t n, uint16_t *b, uint32_t c, uint32_t f) { return CM_Get_Device_IDW(n, b, c, f); }
 
 /* DN_STARTED (0x8) when a driver has the device, DN_HAS_PROBLEM (0x400) with its problem code. */
 uint32_t CM_Get_DevNode_Status(uint32_t *status, uint32_t *problem, uint32_t node, uint32_t flags) {
-  if (!node || node > (uint32_t)knownCount) return 0x0D;
-  Device *d = &known[node - 1];
-  *problem = d->problem;
-  *status = (d->service[0] && !d->problem ? 0x8 : 0) | (d->problem ? 0x400 : 0);
+  Device d;
+  if (!lookup(node, &d)) return 0x0D;
+  *problem = d.problem;
+  *status = (d.service[0] && !d.problem ? 0x8 : 0) | (d.problem ? 0x400 : 0);
   return 0;
 }

@@ -31,6 +31,8 @@ public class FlasherTests : IDisposable
         catch (TargetInvocationException ex) { throw ex.InnerException; }
     }
 
+    public FlasherTests() { Host.Isolate(); }
+
     public void Dispose() { LicenseSession.ResetActivation(); }
 
     static string Base64Url(byte[] b) { return Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_'); }

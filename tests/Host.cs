@@ -11,7 +11,35 @@ using System.Windows.Forms;
 /// </summary>
 static class Host
 {
-    internal static readonly string Root = Find(AppDomain.CurrentDomain.BaseDirectory);
+    internal static readonly string Root = Find(System.AppDomain.CurrentDomain.BaseDirectory);
+    static readonly string tools = System.Environment.GetEnvironmentVariable("HOME") + "/.dotnet/tools";
+    internal static readonly string Home = Sandbox();
+
+    /// <summary>
+    /// The test process itself gets a home of its own too, set before the product's code reads
+    /// it: the folders, Mono's registry, the stand-in devices and board, and ~/.mono/config.
+    /// </summary>
+    static Host()
+    {
+        System.Environment.SetEnvironmentVariable("HOME", Home);
+        System.Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs", "bin") + ":" + tools + ":" + System.Environment.GetEnvironmentVariable("PATH"));
+        System.Environment.SetEnvironmentVariable("LD_LIBRARY_PATH", Path.Combine(Root, "stubs"));
+        foreach (var pair in Variables(Home)) System.Environment.SetEnvironmentVariable(pair[0], pair[1]);
+    }
+
+    internal static void Isolate() { }
+
+    static string[][] Variables(string home)
+    {
+        Directory.CreateDirectory(Path.Combine(home, ".mono"));
+        File.WriteAllText(Path.Combine(home, ".mono", "config"), "<configuration><dllmap dll=\"kernel32.dll\" target=\"" + Path.Combine(Root, "stubs", "libkernel32.so") + "\" /></configuration>");
+        foreach (string name in new[] { "devices.txt", "board.txt" })
+            if (!File.Exists(Path.Combine(home, name))) File.Copy(Path.Combine(Root, "stubs", name), Path.Combine(home, name));
+        return new[] {
+            new[] { "XDG_DATA_HOME", Path.Combine(home, "data") }, new[] { "XDG_STATE_HOME", Path.Combine(home, "state") },
+            new[] { "MONO_REGISTRY_PATH", Path.Combine(home, "registry") },
+            new[] { "WIN_STUB_DEVICES", Path.Combine(home, "devices.txt") }, new[] { "WIN_STUB_BOARD", Path.Combine(home, "board.txt") } };
+    }
 
     static string Find(string dir) { return Directory.Exists(Path.Combine(dir, "stubs")) ? dir : Find(Path.GetDirectoryName(dir.TrimEnd('/'))); }
 
@@ -24,12 +52,10 @@ static class Host
 
     internal static Process Start(string exe, string arguments, string home)
     {
-        var start = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe), arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-        start.EnvironmentVariables["PATH"] = Path.Combine(Root, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("HOME") + "/.dotnet/tools:" + Environment.GetEnvironmentVariable("PATH");
+        var start = new ProcessStartInfo(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, exe), arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         start.EnvironmentVariables["HOME"] = home;
-        start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, "data");
         start.EnvironmentVariables["TMPDIR"] = Path.Combine(home, "tmp");
-        start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(home, "registry");
+        foreach (var pair in Variables(home)) start.EnvironmentVariables[pair[0]] = pair[1];
         return Process.Start(start);
     }
 
