@@ -220,6 +220,7 @@ public class FlasherJobTests : IDisposable
         Serve("update=18741");
         using (Process flasher = Host.Start("FenveVex.exe", "", home))
             Assert.True(flasher.WaitForExit(60000) && flasher.ExitCode == 0);
+        Host.Until(() => File.Exists(log), 30);
         Assert.Contains(Path.Combine("Updates", "flash-4.1.0.exe"), File.ReadAllText(log));
 
         foreach (Process p in servers) p.Kill();
