@@ -392,7 +392,7 @@ internal sealed class XgtEngine : IDisposable {
     if (restoration != null) text.AppendLine("还原项目：" + ((IEnumerable)Get(restoration, "restored")).Cast<object>().Count() + " 项，失败 " + ((IEnumerable)Get(restoration, "errors")).Cast<object>().Count() + " 项");
     foreach (var c in List(Get(Get(Get(Get(q, "after"), "benchmark") ?? Get(q, "benchmark"), "summary"), "comparison")))
       text.AppendLine("性能对比：" + (Get(c, "name") ?? Get(c, "key")) + " " + Get(c, "percent") + "%");
-    foreach (var x in List(Get(Get(q, "before"), "benchmark") == null ? Get(Get(q, "benchmark"), "metrics") : null))
+    foreach (var x in List(Get(Get(q, "benchmark"), "metrics")))
       text.AppendLine("测试：" + Get(x, "name") + " " + Get(x, "value") + " " + Get(x, "unit"));
     if (failure != null) text.AppendLine("错误：" + failure);
     return text.ToString();
