@@ -63,10 +63,10 @@ static class Host
     {
         using (Process p = Start(exe, arguments, home))
         {
-            string output = p.StandardOutput.ReadToEndAsync().Result + p.StandardError.ReadToEnd();
+            var output = p.StandardOutput.ReadToEndAsync(); var errors = p.StandardError.ReadToEndAsync();
             if (!p.WaitForExit(120000)) { p.Kill(); throw new TimeoutException(exe + " " + arguments); }
-            if (p.ExitCode != 0) throw new Exception(exe + " exit " + p.ExitCode + ": " + output);
-            return output;
+            if (p.ExitCode != 0) throw new Exception(exe + " exit " + p.ExitCode + ": " + output.Result + errors.Result);
+            return output.Result;
         }
     }
 

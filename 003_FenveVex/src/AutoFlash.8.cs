@@ -10,10 +10,8 @@ partial class AutoFlash : Form {
     bool segfaultRetryAttempted;
     int burnSegfaultFlag, burnProgressAtSegfault = -1;
     DateTime flashDeadline = DateTime.MaxValue;
-    string segfaultStage = "";
 
     void SegfaultRecovery(string stage) {
-        segfaultStage = stage;
         if (stage == "core-armed") flashDeadline = DateTime.MaxValue;
         else if (stage == "core-clear") { burnSegfaultFlag = 0; burnProgressAtSegfault = -1; }
     }
