@@ -2,9 +2,13 @@
    SetFileInformationByHandle), for the programs run under Mono on Linux. The file is opened
    through Mono's own file layer, so the handle works with FileStream as on Windows; marking it
    for deletion unlinks the opened file. */
+#include <dirent.h>
+#include <errno.h>
 #include <stdint.h>
 #include <stdio.h>
+#include <stdlib.h>
 #include <string.h>
+#include <sys/stat.h>
 #include <unistd.h>
 
 typedef struct _MonoObject MonoObject;
@@ -17,8 +21,36 @@ extern void mono_method_desc_free(void *desc);
 extern void *mono_string_new_utf16(void *domain, const uint16_t *text, int32_t len);
 extern MonoObject *mono_runtime_invoke(void *method, void *obj, void **params, MonoObject **exc);
 extern void *mono_object_unbox(MonoObject *obj);
+extern char *mono_string_to_utf8(void *text);
+extern void mono_free(void *p);
 
 #define INVALID_HANDLE ((intptr_t)-1)
+
+/* Windows refuses an open with share mode 0 while any other handle to the file is open. Mono's
+   file layer checks that only within this process, so the other processes' open files are
+   looked up here, by device and inode. */
+static int OpenElsewhere(const char *path)
+{
+  struct stat file, other;
+  char dir[64], fd[320];
+  struct dirent *p, *f;
+  int found = 0;
+  DIR *procs = stat(path, &file) == 0 ? opendir("/proc") : NULL;
+  if (!procs) return 0;
+  while (!found && (p = readdir(procs))) {
+    if (p->d_name[0] < '1' || p->d_name[0] > '9' || atoi(p->d_name) == getpid()) continue;
+    snprintf(dir, sizeof dir, "/proc/%s/fd", p->d_name);
+    DIR *fds = opendir(dir);
+    if (!fds) continue;
+    while (!found && (f = readdir(fds))) {
+      snprintf(fd, sizeof fd, "%s/%s", dir, f->d_name);
+      found = f->d_name[0] != '.' && stat(fd, &other) == 0 && other.st_dev == file.st_dev && other.st_ino == file.st_ino;
+    }
+    closedir(fds);
+  }
+  closedir(procs);
+  return found;
+}
 
 intptr_t CreateFileW(const uint16_t *path, uint32_t access, uint32_t share, void *security,
                      uint32_t creation, uint32_t flags, void *tmpl)
@@ -38,7 +70,15 @@ intptr_t CreateFileW(const uint16_t *path, uint32_t access, uint32_t share, void
   int32_t fileAccess = ((access & 0x80000000u) ? 1 : 0) | ((access & 0x40000000u) ? 2 : 0);
   int32_t fileShare = (int32_t)(share & 7), options = 0, error = 0;
   if (!fileAccess) fileAccess = 1;
-  void *args[] = { mono_string_new_utf16(mono_domain_get(), path, len), &mode, &fileAccess, &fileShare, &options, &error };
+  void *name = mono_string_new_utf16(mono_domain_get(), path, len);
+  if (!fileShare) {
+    char *utf8 = mono_string_to_utf8(name);
+    int shared = OpenElsewhere(utf8);
+    mono_free(utf8);
+    /* ERROR_SHARING_VIOLATION; Mono reads errno as the last error. */
+    if (shared) { errno = 32; return INVALID_HANDLE; }
+  }
+  void *args[] = { name, &mode, &fileAccess, &fileShare, &options, &error };
   MonoObject *exc = NULL;
   MonoObject *result = mono_runtime_invoke(open, NULL, args, &exc);
   if (exc || !result || error) return INVALID_HANDLE;

@@ -83,29 +83,63 @@ public class FlasherJobTests : IDisposable
         var device = ((System.Collections.IList)FlasherTests.Call("Devices"))[0];
         Set("key", device.GetType().GetField("Key").GetValue(device)); Set("adapter", "CH347"); Set("chip", Xc7a35t); Set("currentDna", "005c4d4a6f31685c");
         typeof(CloudFlash).GetField("deviceKey", Any).SetValue(null, CloudFlash.Hash(System.Text.Encoding.UTF8.GetBytes(Field<string>("key"))));
+        Permit(data);
+        Set("flashing", true); Set("cancelRequested", false);
+        Run("BeginProgress");
+        return data;
+    }
+
+    static void Permit(byte[] data)
+    {
         typeof(CloudFlash).GetField("digest", Any).SetValue(null, CloudFlash.Hash(data));
         typeof(CloudFlash).GetField("length", Any).SetValue(null, data.LongLength);
         typeof(CloudFlash).GetField("prepared", Any).SetValue(null, true);
         typeof(CloudFlash).GetField("permitAge", Any).SetValue(null, Stopwatch.StartNew());
-        Set("flashing", true); Set("cancelRequested", false);
-        Run("BeginProgress");
+    }
+
+    /// <summary>
+    /// StartBurn's write from after the service calls: the chosen file held by its lease, and with
+    /// delete the tool folder's copy handed to the cleanup helper, then BurnWithRecovery.
+    /// </summary>
+    byte[] BurnChosen(bool delete)
+    {
+        byte[] data = ReadyToWrite(300000);
+        string chosen = Path.Combine(Host.Home, "chosen.bin");
+        File.WriteAllBytes(chosen, data);
+        Set("selectedFirmwarePath", chosen);
+        using (var source = new FirmwareSourceLease(chosen, delete))
+        {
+            if (delete)
+            {
+                StartupCleanupInstaller.Ensure();
+                InternalFirmwareCopy.Prepare(source, Path.Combine(Field<string>("root"), "firmware.bin"));
+            }
+            Assert.True(FlashOutcome.Verified((string)Run("BurnWithRecovery", Script())));
+        }
+        Assert.Equal(data, FlashImage());
         return data;
     }
 
     string Script() { return (string)FlasherTests.Call("WriteScript", "CH347", Xc7a35t, "005c4d4a6f31685c"); }
 
     [Fact]
-    public void WriteEndsVerifiedAndProgressReaches99Then100()
+    public void WriteEndsVerifiedAndProgressReaches99Then100AndARescueWritesItsImage()
     {
-        byte[] data = ReadyToWrite(300000);
-        string output = (string)Run("FlashWithRecovery", Script());
-        Assert.True(FlashOutcome.Verified(output));
-        Assert.Equal(data, FlashImage());
+        BurnChosen(false);
         Run("FlushNotes", true);
         Assert.Equal(99, Field<ProgressBar>("burnProgress").Value);
         Run("CompleteProgress");
         Assert.Equal(100, Field<ProgressBar>("burnProgress").Value);
         Assert.Equal("烧录成功", Field<Label>("state").Text);
+
+        // With a firmware still chosen, the rescue writes the image it got the permit for.
+        Board("");
+        byte[] rescue = (byte[])FlasherTests.Call("RescueData", Xc7a35t);
+        File.WriteAllBytes(Path.Combine(Field<string>("root"), "rescue-xc7a35t.bin"), rescue);
+        Set("activeFirmwareName", "rescue-xc7a35t.bin");
+        Permit(rescue);
+        Assert.True(FlashOutcome.Verified((string)Run("BurnWithRecovery", Script().Replace("firmware.bin", "rescue-xc7a35t.bin"))));
+        Assert.Equal(rescue, FlashImage());
     }
 
     [Fact]
@@ -199,17 +233,12 @@ public class FlasherJobTests : IDisposable
     [Fact]
     public void DeletingFlashRemovesSourceAndCopyAndTheHelperRemovesACopyLeftBehind()
     {
-        string source = Path.Combine(Host.Home, "chosen.bin"), copy = Path.Combine(Field<string>("root"), "firmware.bin");
-        File.WriteAllBytes(source, new byte[] { 0xaa, 0x99, 0x55, 0x66, 1, 2, 3, 4 });
-        using (var lease = new FirmwareSourceLease(source, true))
-        {
-            File.WriteAllBytes(copy, lease.Data);
-            StartupCleanupInstaller.Ensure();
-            InternalFirmwareCopy.Prepare(lease, copy);
-            // The flasher leaves the copy; the cleanup helper it started removes it.
-            Host.Until(() => !File.Exists(copy), 60);
-        }
-        SourceRemoval.Remove(source, File.ReadAllBytes(source));
+        // The helper can't remove the copy while the write holds it.
+        byte[] data = BurnChosen(true);
+        // The flasher leaves the copy; the cleanup helper it started removes it.
+        Host.Until(() => !File.Exists(Path.Combine(Field<string>("root"), "firmware.bin")), 60);
+        string source = Path.Combine(Host.Home, "chosen.bin");
+        SourceRemoval.Remove(source, data);
         Assert.False(File.Exists(source));
     }
 
@@ -220,7 +249,7 @@ public class FlasherJobTests : IDisposable
         Serve("update=18741");
         using (Process flasher = Host.Start("FenveVex.exe", "", home))
             Assert.True(flasher.WaitForExit(60000) && flasher.ExitCode == 0);
-        Host.Until(() => File.Exists(log), 30);
+        Host.Until(() => File.Exists(log) && File.ReadAllText(log).EndsWith("\n"), 30);
         Assert.Contains(Path.Combine("Updates", "flash-4.1.0.exe"), File.ReadAllText(log));
 
         foreach (Process p in servers) p.Kill();

@@ -749,7 +749,7 @@ partial class AutoFlash : Form
         // Arm the segfault retry only for the core burn.
         lastBackendError = "";
         // Only scripts that contain the WRITE stage count as the core burn. Only those arm
-        // segfault recovery and refresh firmware.bin from the selected file.
+        // segfault recovery.
         bool coreScript = script.IndexOf("AUTO_STAGE:WRITE", StringComparison.Ordinal) >= 0;
         if (coreScript)
         {
@@ -757,11 +757,6 @@ partial class AutoFlash : Form
             segfaultRetryAttempted = false;
             burnSegfaultFlag = 0;
             burnProgressAtSegfault = -1;
-            // firmware.bin in the tool folder is overwritten each time, so the backend always
-            // reads the currently selected file.
-            if (!string.IsNullOrEmpty(selectedFirmwarePath))
-                File.Copy(selectedFirmwarePath,
-                    IoPath.Combine(root, activeFirmwareName), true);
         }
         try
         {
