@@ -178,6 +178,14 @@ public class FlasherJobTests : IDisposable
             Assert.Throws<UnauthorizedAccessException>(() => Run("FlashWithRecovery", Script()));
             Assert.Equal("正在重新开始烧录…", Field<Label>("state").Text);
         }
+
+        // A crash past the last address ends FlashWithRecovery; BurnWithRecovery retries it on the
+        // same transport, and that run finds the permit used up by the crashed one.
+        Board("crash_at=0x640000\n");
+        ReadyToWrite(100 * 65536 + 1);
+        Assert.Throws<InvalidDataException>(() => Run("BurnWithRecovery", Script()));
+        Run("FlushNotes", true);
+        Assert.Contains("后端内部崩溃，正在自动重试 (1/2)", Field<Control>("log").Text);
     }
 
     [Fact]
@@ -223,8 +231,13 @@ public class FlasherJobTests : IDisposable
         Assert.True(port.Connected == 1 && port.Missing == 1 && port.Ready == 0);
 
         Run("InstallDriver", devices[0], true);
+        Assert.Contains("安装成功", Field<Control>("log").Text);
         devices = (System.Collections.IList)FlasherTests.Call("Devices");
         Assert.False(needsDriver());
+        // A reinstall while another job holds busy leaves it held.
+        Set("ready", true); Set("busy", true);
+        Run("ManualDriver");
+        Assert.True(Field<bool>("busy"));
         Assert.Equal(0, SpeedTools.Install().Result);
         port = SpeedPortDetector.Read();
         Assert.True(port.Connected == 1 && port.Ready == 1);

@@ -760,7 +760,10 @@ partial class AutoFlash : Form
         }
         try
         {
-        string output = await FlashWithRecovery(script);
+        string output;
+        // A backend that exits with an error is recorded as a crash, so the retries below run.
+        try { output = await FlashWithRecovery(script); }
+        catch (FlashBackendException ex) { output = lastBackendError = ex.Message; }
         bool cancelled = false;
         for (int attempt = 1; attempt <= 2; attempt++)
         {
@@ -769,7 +772,8 @@ partial class AutoFlash : Form
             Note("后端内部崩溃，正在自动重试 (" + attempt + "/2)…");
             await Task.Delay(1000);
             lastBackendError = "";
-            output = await Backend(script, true);
+            try { output = await Backend(script, true); }
+            catch (FlashBackendException ex) { output = lastBackendError = ex.Message; }
         }
         if (!busy || !segfaultRetryAttempted || flashDeadline != DateTime.MaxValue)
             SegfaultRecovery("core");
@@ -783,7 +787,7 @@ partial class AutoFlash : Form
             bool finalPhaseIncomplete = script.IndexOf("AUTO_STAGE:WRITTEN", StringComparison.Ordinal) >= 0;
             if (finalPhaseIncomplete)
             {
-                string restoreScript = BurnPrefix(ActiveAdapter()) + "echo AUTO_STAGE:PROGRAM\nxc7_program xc7.tap\necho AUTO_RESULT:SUCCESS\nshutdown\n";
+                string restoreScript = BurnPrefix(ActiveAdapter()) + "init\necho AUTO_STAGE:PROGRAM\nxc7_program xc7.tap\necho AUTO_RESULT:SUCCESS\nshutdown\n";
                 string restoredByXc7 = await Backend(restoreScript, true);
                 if (restoredByXc7.Contains("AUTO_RESULT:SUCCESS"))
                     return restoredByXc7;
@@ -852,7 +856,8 @@ partial class AutoFlash : Form
         i.UseShellExecute = false;
         i.RedirectStandardInput = i.RedirectStandardOutput = i.RedirectStandardError = true;
         i.CreateNoWindow = true;
-        Process p = Process.Start(i);
+        using (Process p = Process.Start(i))
+        {
         // Publishing the process under processGate lets CancelWrite kill this same run.
         lock (processGate) activeWrite = p;
         p.StandardInput.NewLine = "\n";
@@ -863,7 +868,7 @@ partial class AutoFlash : Form
         DataReceivedEventHandler handler = (s, e) =>
         {
             if (e.Data == null) return;
-            output.AppendLine(e.Data);
+            lock (output) output.AppendLine(e.Data);
             if (e.Data.Contains("AUTO_STAGE:VERIFIED"))
             {
                 // A newline is written once verification passes, as the handler's note calls
@@ -932,7 +937,7 @@ partial class AutoFlash : Form
 
         if (p.ExitCode != 0 || (!write && text.Contains("[存在异常:libjaylink")))
         {
-            string error = text.Replace("?", "板子返回的异常").Replace("??????", "返回异常");
+            string error = text.Replace("??????", "返回异常").Replace("?", "板子返回的异常");
             lastBackendError = text;
             done.TrySetException(new Exception(error));
             return done.Task;
@@ -940,6 +945,7 @@ partial class AutoFlash : Form
 
         done.SetResult(text);
         return done.Task;
+        }
     }
 
     /// <summary>

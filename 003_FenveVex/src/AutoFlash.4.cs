@@ -44,7 +44,7 @@ internal partial class AutoFlash : Form {
  async Task ManualDriver(){
   // When idle and ready, this path only reinstalls the driver and keeps the current chip state.
   // Otherwise the DNA, chip and log are cleared first.
-  if(ready&&!(busy&&flashing)){busy=true;try{state.Text="USB";dna.Text="";var d=await Task.Run<List<Device>>(new Func<List<Device>>(Devices));var c=d.Count>0?d[0]:null;if(c!=null){Note("USB VID_"+c.Key.Substring(8,4)+" PID_"+c.Key.Substring(17,4));if(c.Adapter!=""&&c.NeedsDriver)Note("USB驱动 "+c.Adapter.Split('|')[0]);}await InstallDriver(c,true);}finally{busy=false;Mode();}return;}
+  if(ready&&!busy){busy=true;try{state.Text="USB";dna.Text="";var d=await Task.Run<List<Device>>(new Func<List<Device>>(Devices));var c=d.Count>0?d[0]:null;if(c!=null){Note("USB VID_"+c.Key.Substring(8,4)+" PID_"+c.Key.Substring(17,4));if(c.Adapter!=""&&c.NeedsDriver)Note("USB驱动 "+c.Adapter.Split('|')[0]);}await InstallDriver(c,true);}finally{busy=false;Mode();}return;}
   state.Text="USB";dna.Text="";try{ready=false;choose.Visible=false;rescue.Visible=false;currentDna=null;chip=0;log.Clear();UpdateDnaButtonColor();var devices=await Task.Run<List<Device>>(new Func<List<Device>>(Devices));var c=devices.Count>0?devices[0]:null;if(c!=null){Note("USB VID_"+c.Key.Substring(8,4)+" PID_"+c.Key.Substring(17,4));if(c.Adapter!=""&&c.NeedsDriver)Note("USB驱动 "+c.Adapter.Split('|')[0]);}await InstallDriver(c,true);state.Text="";}catch(Exception e){state.Text=e.Message;}}
  async Task InstallDriver(Device d,bool manual){
   try{
@@ -57,7 +57,7 @@ internal partial class AutoFlash : Form {
     var i=await Task.Run<string>(delegate(){var root=Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);if(d.Key.Contains("VID_8086&PID_0B95")){state.Text="加速版已安装，请尝试重新插拔";return "";}var tools=Path.Combine(root,"source");var infs=Array.FindAll(Directory.GetFiles(Path.Combine(tools,"drivers"),"*.inf"),delegate(string name){if(d.Key.Contains("VID_0403&"))return Path.GetFileName(name).ToLowerInvariant()=="usbser.inf";return Path.GetFileName(name)!="CH341PT.inf";});if(infs.Length==0)return "未找到同梱驱动("+(d.Key.Contains("VID_0403&")?"USBSER000":d.Adapter.Split('|')[0])+")";string log="";foreach(string inf in infs){log+="驱动安装:"+Path.GetFileName(inf).ToUpperInvariant()+"\n"+Cli(tools,"-u install-default-driver -p "+Quote("drivers\\"+Path.GetFileName(inf)))+"\n";}return log+"DriverDone";});
     // A failure message is shown in the status line only for a manual install. The "accelerated
     // version installed" hint is never surfaced there; automatic runs just note a failure.
-    if(i!=""&&!string.Equals(i,"DriverDone",StringComparison.Ordinal)){bool a=manual&&!i.StartsWith("加速版已安装");log.AppendText(i);state.Text=a?i:"";Note(a?i:"驱动安装失败");}else if(i=="DriverDone"){log.AppendText("安装成功\n");state.Text="驱动安装成功！";Note("驱动安装成功");}else if(manual){log.AppendText("USB已正常\n");state.Text="驱动无需安装！";Note("驱动无需安装");}}
+    if(i!=""&&!i.EndsWith("DriverDone",StringComparison.Ordinal)){bool a=manual&&!i.StartsWith("加速版已安装");log.AppendText(i);state.Text=a?i:"";Note(a?i:"驱动安装失败");}else if(i.EndsWith("DriverDone",StringComparison.Ordinal)){log.AppendText("安装成功\n");state.Text="驱动安装成功！";Note("驱动安装成功");}else if(manual){log.AppendText("USB已正常\n");state.Text="驱动无需安装！";Note("驱动无需安装");}}
     else if(manual){log.AppendText("USB已正常\n");state.Text="驱动无需安装！";Note("驱动无需安装");}
   }catch(Exception e){state.Text="";Note(e.Message);}
   // The half-second pause gives the newly bound driver time before the automatic chip read.
@@ -135,7 +135,7 @@ internal partial class AutoFlash : Form {
    foreach(string adapter in supported){string script=WriteScript(adapter,ids[i],"005c4d4a6f31685c");
     // The board-change guard must appear in the script before jtagspi_init, so a swapped board is
     // caught before the flash is touched.
-    if(script.IndexOf("BOARD_CHANGED")>script.IndexOf("jtagspi_init")||!script.Contains(models[i]+".bit")||!script.Contains("AUTO_STAGE:VERIFIED"))throw new Exception("Guard");}}
+    if(script.IndexOf("BOARD_CHANGED")<0||script.IndexOf("BOARD_CHANGED")>script.IndexOf("jtagspi_init")||!script.Contains(models[i]+".bit")||!script.Contains("AUTO_STAGE:VERIFIED"))throw new Exception("Guard");}}
    {bool invalid=false;try{FirmwareChip(new byte[]{1,2,3,4});}catch{invalid=true;}if(!invalid)throw new Exception("Invalid file accepted");}
    using(Stream s=Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip"))using(ZipArchive z=new ZipArchive(s))if(z.GetEntry("source/bin/openocd.exe")==null)throw new Exception("Payload");
   }
