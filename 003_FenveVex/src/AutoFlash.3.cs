@@ -856,8 +856,7 @@ partial class AutoFlash : Form
         i.UseShellExecute = false;
         i.RedirectStandardInput = i.RedirectStandardOutput = i.RedirectStandardError = true;
         i.CreateNoWindow = true;
-        using (Process p = Process.Start(i))
-        {
+        Process p = Process.Start(i);
         // Publishing the process under processGate lets CancelWrite kill this same run.
         lock (processGate) activeWrite = p;
         p.StandardInput.NewLine = "\n";
@@ -945,7 +944,6 @@ partial class AutoFlash : Form
 
         done.SetResult(text);
         return done.Task;
-        }
     }
 
     /// <summary>
