@@ -859,6 +859,8 @@ partial class AutoFlash : Form
         Process p = Process.Start(i);
         // Publishing the process under processGate lets CancelWrite kill this same run.
         lock (processGate) activeWrite = p;
+        try
+        {
         p.StandardInput.NewLine = "\n";
         p.StandardInput.Write(script);
         // Closing stdin after the script marks the end of input for the backend.
@@ -894,11 +896,11 @@ partial class AutoFlash : Form
             done.TrySetException(new Exception("读取或烧录超过 2 分钟仍未退出。"));
             return done.Task;
         }
-        // The handlers are detached before the final WaitForExit. That parameterless wait also
+        // The handlers are detached after the final WaitForExit. That parameterless wait also
         // drains the asynchronous output, so the text below is complete.
+        p.WaitForExit();
         p.OutputDataReceived -= handler;
         p.ErrorDataReceived -= handler;
-        p.WaitForExit();
         string text = output.ToString();
         if (Regex.IsMatch(text, "KeyboardInterrupt|SIGINT"))
         {
@@ -944,6 +946,14 @@ partial class AutoFlash : Form
 
         done.SetResult(text);
         return done.Task;
+        }
+        finally
+        {
+            // The handle is cleared before the process is released, so a later cancel never
+            // targets a disposed run.
+            lock (processGate) activeWrite = null;
+            p.Dispose();
+        }
     }
 
     /// <summary>
