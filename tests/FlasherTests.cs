@@ -110,8 +110,8 @@ public class FlasherTests : IDisposable
         {
             Func<string, Button> button = name => (Button)typeof(AutoFlash).GetField(name, Any).GetValue(window);
             string[,] joins = {
-                { "choose", "StartBurn" }, { "read", "dc" }, { "driver", "dd" }, { "speedDriver", "SizeRetestFwd" }, { "speedRun", "SizeRetestRev" },
-                { "speedDesktop", "SizeRetestRand" }, { "rescue", "SizeRescue" }, { "copyLog", "ReturnToActivation" }, { "secondaryOptimizer", "ManualSecondaryOptimizer" },
+                { "choose", "StartBurn" }, { "read", "ReadClick" }, { "driver", "DriverClick" }, { "speedDriver", "ManualSpeedDriver" }, { "speedRun", "ManualSpeedRun" },
+                { "speedDesktop", "ManualSpeedDesktop" }, { "rescue", "ManualRescue" }, { "copyLog", "ReturnToActivation" }, { "secondaryOptimizer", "ManualSecondaryOptimizer" },
                 { "cancel", "CancelWrite" }, { "sendWechat", "OpenBeside" } };
             for (int i = 0; i < joins.GetLength(0); i++) Joined(Handler(button(joins[i, 0]), "ClickEvent"), joins[i, 1]);
             Func<string, Delegate> tick = name => (Delegate)typeof(Timer).GetField("Tick", Any).GetValue(typeof(AutoFlash).GetField(name, Any).GetValue(window));

@@ -102,10 +102,10 @@ internal partial class AutoFlash : Form
         copy = new SoftButton { Text = "复制 DNA", Enabled = false };
         copy.SetBounds(484, 318, 247, 45); copy.Click += delegate { try { Clipboard.SetText(dna.Text); } catch (Exception ex) { Note(ex.Message); } }; Controls.Add(copy);
         read = new SoftButton(); read.Text = "读取 DNA"; read.SetBounds(26, 380, 165, 36);
-        read.Click += dc; Controls.Add(read);
+        read.Click += ReadClick; Controls.Add(read);
         driver = new SoftButton { Text = "手动安装驱动（打开安装程序）" };
         driver.SetBounds(203, 380, 346, 36);
-        driver.Click += dd;
+        driver.Click += DriverClick;
         Controls.Add(driver);
         cancel = new SoftButton { Text = "取消烧录", Enabled = false };
         cancel.SetBounds(561, 380, 170, 36);
@@ -125,17 +125,17 @@ internal partial class AutoFlash : Form
         deleteSource.CheckedChanged += delegate { deletionAuthorized = deleteSource.Checked; };
         speedDriver = new SoftButton { Text = "自动打测速驱动" };
         speedDriver.SetBounds(26, 530, 227, 36);
-        speedDriver.Click += delegate { SizeRetestFwd(); };
+        speedDriver.Click += delegate { ManualSpeedDriver(); };
         Controls.Add(speedDriver);
         speedRun = new SoftButton { Text = "点击测速" };
         speedRun.SetBounds(265, 530, 227, 36);
-        speedRun.Click += delegate { SizeRetestRev(); };
+        speedRun.Click += delegate { ManualSpeedRun(); };
         Controls.Add(speedRun);
         speedDesktop = new SoftButton { Text = "测速发到桌面" };
         speedDesktop.SetBounds(504, 530, 227, 36);
-        speedDesktop.Click += delegate { SizeRetestRand(); }; Controls.Add(speedDesktop);
+        speedDesktop.Click += delegate { ManualSpeedDesktop(); }; Controls.Add(speedDesktop);
         rescue.SetBounds(26, 578, 705, 36); rescue.Text = "刷入救援固件"; rescue.Enabled = false;
-        rescue.Click += delegate { SizeRescue(); };
+        rescue.Click += delegate { ManualRescue(); };
         Controls.Add(rescue);
         rescueChoices.SetBounds(26, 622, 705, 40);
         rescueChoices.Controls.Add(new Label { Text = "救命固件", AutoSize = true, Location = new Point(8, 10) });
@@ -198,7 +198,7 @@ internal partial class AutoFlash : Form
         extraTools.Controls.Add(rescueChoices); rescueChoices.SetBounds(0, 120, 705, 40);
         moreTools.SetBounds(26, 436, 705, 30); moreTools.FlatStyle = FlatStyle.Flat;
         moreTools.BackColor = Color.FromArgb(35, 25, 29); moreTools.ForeColor = Color.FromArgb(194, 179, 183);
-        moreTools.Click += delegate { CompactTools(!toolsExpanded); };
+        moreTools.Click += delegate { ShowMoreTools(!toolsExpanded); };
         Controls.Add(moreTools);
         controlsViewport.Dock = DockStyle.Top; controlsViewport.AutoScroll = true; controlsViewport.BackColor = BackColor;
         // The controls are copied to a list first, because adding one to another parent removes it

@@ -33,7 +33,7 @@ partial class AutoFlash : Form
         }
     }
 
-    private void CompactTools(bool expanded)
+    private void ShowMoreTools(bool expanded)
     {
         controlsViewport.SuspendLayout();
         controlsViewport.AutoScrollPosition = System.Drawing.Point.Empty;

@@ -44,7 +44,7 @@ internal partial class AutoFlash : Form {
  async Task ManualDriver(){
   // When idle and ready, this path only reinstalls the driver and keeps the current chip state.
   // Otherwise the DNA, chip and log are cleared first.
-  if(ready&&!busy){busy=true;try{state.Text="USB";dna.Text="";var d=await Task.Run<List<Device>>(new Func<List<Device>>(Devices));var c=d.Count>0?d[0]:null;if(c!=null){Note("USB VID_"+c.Key.Substring(8,4)+" PID_"+c.Key.Substring(17,4));if(c.Adapter!=""&&c.NeedsDriver)Note("USB驱动 "+c.Adapter.Split('|')[0]);}await InstallDriver(c,true);}finally{busy=false;Mode();}return;}
+  if(ready&&!busy){busy=true;try{state.Text="USB";dna.Text="";var d=await Task.Run<List<Device>>(new Func<List<Device>>(Devices));var c=d.Count>0?d[0]:null;if(c!=null){Note("USB VID_"+c.Key.Substring(8,4)+" PID_"+c.Key.Substring(17,4));if(c.Adapter!=""&&c.NeedsDriver)Note("USB驱动 "+c.Adapter.Split('|')[0]);}await InstallDriver(c,true);}finally{busy=false;RestoreBurnControls();}return;}
   state.Text="USB";dna.Text="";try{ready=false;choose.Visible=false;rescue.Visible=false;currentDna=null;chip=0;log.Clear();UpdateDnaButtonColor();var devices=await Task.Run<List<Device>>(new Func<List<Device>>(Devices));var c=devices.Count>0?devices[0]:null;if(c!=null){Note("USB VID_"+c.Key.Substring(8,4)+" PID_"+c.Key.Substring(17,4));if(c.Adapter!=""&&c.NeedsDriver)Note("USB驱动 "+c.Adapter.Split('|')[0]);}await InstallDriver(c,true);state.Text="";}catch(Exception e){state.Text=e.Message;}}
  async Task InstallDriver(Device d,bool manual){
   try{
@@ -61,7 +61,7 @@ internal partial class AutoFlash : Form {
     else if(manual){log.AppendText("USB已正常\n");state.Text="驱动无需安装！";Note("驱动无需安装");}
   }catch(Exception e){state.Text="";Note(e.Message);}
   // The half-second pause gives the newly bound driver time before the automatic chip read.
-  Mode();try{await Task.Delay(500);await Tick(false);}catch(Exception e){state.Text="";Note("自动读取失败："+e.Message);}
+  RestoreBurnControls();try{await Task.Delay(500);await Tick(false);}catch(Exception e){state.Text="";Note("自动读取失败："+e.Message);}
  }
  async Task<int> Elevated(string exe,string args){
   return await Task.Run<int>(delegate(){
@@ -139,7 +139,7 @@ internal partial class AutoFlash : Form {
    {bool invalid=false;try{FirmwareChip(new byte[]{1,2,3,4});}catch{invalid=true;}if(!invalid)throw new Exception("Invalid file accepted");}
    using(Stream s=Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip"))using(ZipArchive z=new ZipArchive(s))if(z.GetEntry("source/bin/openocd.exe")==null)throw new Exception("Payload");
   }
- void da(object o,EventArgs x){
+ void PickFirmwareClick(object o,EventArgs x){
  if(busy)return;
  using(OpenFileDialog d=new OpenFileDialog()){
   d.Filter="BIN 固件 (*.bin)|*.bin";
@@ -150,36 +150,36 @@ internal partial class AutoFlash : Form {
   firmwareName.Text=Path.GetFileName(selectedFirmwarePath);choose.Enabled=ready&&!busy;
  }
  }
- void db(object o,EventArgs x){try{Clipboard.SetText(dna.Text);}catch(Exception ex){Note(ex.Message);}}
- async void dc(object o,EventArgs x){
+ void CopyDnaClick(object o,EventArgs x){try{Clipboard.SetText(dna.Text);}catch(Exception ex){Note(ex.Message);}}
+ async void ReadClick(object o,EventArgs x){
   if(readingDna){CancelDnaRead();return;}
   ready=false; await Tick(true);}
- async void dd(object o,EventArgs x){
+ async void DriverClick(object o,EventArgs x){
   choose.Visible=false;
   await ManualDriver();}
- void de(object o,EventArgs x){CancelWrite();}
- void df(object o,EventArgs x){if(keepSource.Checked)ResetDeletionChoice();}
- void dg(object o,EventArgs x){ResetDeletionChoice();}
- void dh(object o,EventArgs x){deletionAuthorized=deleteSource.Checked;}
- void dm(object o,EventArgs x){
+ void CancelClick(object o,EventArgs x){CancelWrite();}
+ void KeepSourceChanged(object o,EventArgs x){if(keepSource.Checked)ResetDeletionChoice();}
+ void KeepSourceClick(object o,EventArgs x){ResetDeletionChoice();}
+ void DeleteSourceChanged(object o,EventArgs x){deletionAuthorized=deleteSource.Checked;}
+ void SendWechatClick(object o,EventArgs x){
    Func<string[]> provider=null;
    if(qrWindow!=null&&!qrWindow.IsDisposed){qrWindow.BringToFront();return;}
    // The provider returns null until ready, so the window never sees a stale DNA or chip model.
    try{qrWindow=new EmbeddedWeChat(provider??(provider=delegate{return ready?new string[]{currentDna,Model(chip).ToUpper()}:null;}));qrWindow.OpenBeside(this);}
    catch(Exception){state.Text="内嵌微信窗口启动失败，请重新打开。";}
  }
- void dn(object o,EventArgs x){
-  CompactTools(!toolsExpanded);
+ void MoreToolsClick(object o,EventArgs x){
+  ShowMoreTools(!toolsExpanded);
  }
- void dq(object o,EventArgs x){
+ void LogCopyClick(object o,EventArgs x){
   try{FlushNotes(true);if(log.TextLength>0)Clipboard.SetText(log.Text);}
   catch(Exception ex){MessageBox.Show(this,ex.Message,"复制日志失败");}
  }
- void dr(object o,EventArgs x){ActivationForm.OpenRelief(this);}
- void ds(object o,EventArgs x){deletionExpanded=!deletionExpanded;LayoutLowerSections();}
- void dt(object o,EventArgs x){rescueExpanded=!rescueExpanded;LayoutLowerSections();}
- void du(object o,EventArgs x){LayoutLowerSections();}
- void dv(object o,EventArgs x){
+ void PlayClick(object o,EventArgs x){ActivationForm.OpenRelief(this);}
+ void DeletionToggleClick(object o,EventArgs x){deletionExpanded=!deletionExpanded;LayoutLowerSections();}
+ void RescueToggleClick(object o,EventArgs x){rescueExpanded=!rescueExpanded;LayoutLowerSections();}
+ void FormResize(object o,EventArgs x){LayoutLowerSections();}
+ void FitToScreen(object o,EventArgs x){
   Rectangle area=Screen.FromControl(this).WorkingArea;
   MinimumSize=new Size(Math.Min(MinimumSize.Width,area.Width),Math.Min(MinimumSize.Height,area.Height));
   Size=new Size(Math.Min(Width,area.Width),Math.Min(Height,area.Height));
@@ -187,14 +187,14 @@ internal partial class AutoFlash : Form {
   // position clamp can't push the left or top edge off-screen.
   Location=new Point(Math.Max(area.Left,Math.Min(Left,area.Right-Width)),Math.Max(area.Top,Math.Min(Top,area.Bottom-Height)));
  }
- void ed(object o,FormClosingEventArgs x){
+ void FormClosingGuard(object o,FormClosingEventArgs x){
   // Closing during a DNA read cancels the read and defers the close, because closeAfterRead lets
   // the read finish cleanup first.
   if(readingDna){x.Cancel=true;closeAfterRead=true;CancelDnaRead();return;}
   if(busy){x.Cancel=true;state.Text=flashing?"正在烧录，请等待完成后关闭。":"操作进行中，请稍后关闭。";}
  }
- void ee(){UpdateDnaButtonColor();UpdateSpeedActions();}
- void ef(object o,EventArgs x){FlushNotes(false);}
- void eg(object o,FormClosedEventArgs x){logTimer.Stop();logTimer.Dispose();driverStateTimer.Stop();driverStateTimer.Dispose();speedPortTimer.Stop();speedPortTimer.Dispose();(timer).Stop();(timer).Dispose();if(qrWindow!=null&&!qrWindow.IsDisposed)qrWindow.Close();}
- static string ei(){return SpeedTools.DesktopShortcut();}
+ void ThemeChanged(){UpdateDnaButtonColor();UpdateSpeedActions();}
+ void LogTimerTick(object o,EventArgs x){FlushNotes(false);}
+ void FormClosedCleanup(object o,FormClosedEventArgs x){logTimer.Stop();logTimer.Dispose();driverStateTimer.Stop();driverStateTimer.Dispose();speedPortTimer.Stop();speedPortTimer.Dispose();(timer).Stop();(timer).Dispose();if(qrWindow!=null&&!qrWindow.IsDisposed)qrWindow.Close();}
+ static string SpeedDesktopShortcut(){return SpeedTools.DesktopShortcut();}
 }

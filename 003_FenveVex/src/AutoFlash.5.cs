@@ -9,27 +9,27 @@ using System.Windows.Forms;
 
 internal partial class AutoFlash : Form
 {
-    private async void SizeRetest()
+    private async void ManualDriverInstall()
     {
         await ManualDriver();
     }
 
-    private async void SizeRetestFwd()
+    private async void ManualSpeedDriver()
     {
         await SpeedAction(0);
     }
 
-    private async void SizeRetestRev()
+    private async void ManualSpeedRun()
     {
         await SpeedAction(1);
     }
 
-    private async void SizeRetestRand()
+    private async void ManualSpeedDesktop()
     {
         await SpeedAction(2);
     }
 
-    private async void SizeRescue()
+    private async void ManualRescue()
     {
         await AutoRescue();
     }

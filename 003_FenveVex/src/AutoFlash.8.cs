@@ -35,7 +35,7 @@ partial class AutoFlash : Form {
     /// <summary>
     /// Puts the burn controls back after a driver install hid them.
     /// </summary>
-    void Mode() {
+    void RestoreBurnControls() {
         choose.Visible = rescue.Visible = true;
         if (!busy) ControlsBusy(false);
     }
