@@ -5,10 +5,6 @@ using System.Threading;
 
 class CleanupAtLogin
 {
-  public CleanupAtLogin()
-  {
-  }
-
   private static void Main(string[] args)
   {
     try

@@ -22,7 +22,7 @@ internal static class SourceRemoval
     FileAttributes startAttributes = File.GetAttributes(path);
     if ((startAttributes & FileAttributes.ReparsePoint) != 0) throw new IOException("源文件为链接，已保留。");
     if ((startAttributes & FileAttributes.ReadOnly) != 0) File.SetAttributes(path, startAttributes & ~FileAttributes.ReadOnly);
-    bool falseFailure = false;
+    bool deleteFailed = false;
     using (SafeFileHandle handle = CreateFile(path, 0x80010000u, 0u, IntPtr.Zero, 3u, 0x00200000u, IntPtr.Zero))
     {
       if (handle.IsInvalid) throw new IOException("无法独占打开源文件，源文件未删除。");
@@ -40,10 +40,10 @@ internal static class SourceRemoval
         }
         Disposition disposition = new Disposition { DeleteFile = true };
         if (!SetFileInformationByHandle(handle, 4, ref disposition, (uint)Marshal.SizeOf(disposition)))
-          falseFailure = true;
+          deleteFailed = true;
       }
     }
-    if (falseFailure)
+    if (deleteFailed)
     {
       if ((File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0) throw new IOException("源文件已变为链接，已保留。");
       byte[] now = File.ReadAllBytes(path);

@@ -44,8 +44,8 @@ internal partial class AutoFlash : Form {
  async Task ManualDriver(){
   // When idle and ready, this path only reinstalls the driver and keeps the current chip state.
   // Otherwise the DNA, chip and log are cleared first.
-  if(ready&&!busy){busy=true;try{state.Text="USB";dna.Text="";var d=await Task.Run<List<Device>>(new Func<List<Device>>(Devices));var c=d.Count>0?d[0]:null;if(c!=null){Note("USB VID_"+c.Key.Substring(8,4)+" PID_"+c.Key.Substring(17,4));if(c.Adapter!=""&&c.NeedsDriver)Note("USB驱动 "+c.Adapter.Split('|')[0]);}await InstallDriver(c,true);}finally{busy=false;RestoreBurnControls();}return;}
-  state.Text="USB";dna.Text="";try{ready=false;choose.Visible=false;rescue.Visible=false;currentDna=null;chip=0;log.Clear();UpdateDnaButtonColor();var devices=await Task.Run<List<Device>>(new Func<List<Device>>(Devices));var c=devices.Count>0?devices[0]:null;if(c!=null){Note("USB VID_"+c.Key.Substring(8,4)+" PID_"+c.Key.Substring(17,4));if(c.Adapter!=""&&c.NeedsDriver)Note("USB驱动 "+c.Adapter.Split('|')[0]);}await InstallDriver(c,true);state.Text="";}catch(Exception e){state.Text=e.Message;}}
+  if(ready&&!busy){busy=true;try{state.Text="USB";dna.Text="";var d=await Task.Run<List<Device>>(Devices);var c=d.Count>0?d[0]:null;if(c!=null){Note("USB VID_"+c.Key.Substring(8,4)+" PID_"+c.Key.Substring(17,4));if(c.Adapter!=""&&c.NeedsDriver)Note("USB驱动 "+c.Adapter.Split('|')[0]);}await InstallDriver(c,true);}finally{busy=false;RestoreBurnControls();}return;}
+  state.Text="USB";dna.Text="";try{ready=false;choose.Visible=false;rescue.Visible=false;currentDna=null;chip=0;log.Clear();UpdateDnaButtonColor();var devices=await Task.Run<List<Device>>(Devices);var c=devices.Count>0?devices[0]:null;if(c!=null){Note("USB VID_"+c.Key.Substring(8,4)+" PID_"+c.Key.Substring(17,4));if(c.Adapter!=""&&c.NeedsDriver)Note("USB驱动 "+c.Adapter.Split('|')[0]);}await InstallDriver(c,true);state.Text="";}catch(Exception e){state.Text=e.Message;}}
  async Task InstallDriver(Device d,bool manual){
   try{
    if(d==null){state.Text="";Note("未检测到USB");return;}
@@ -54,10 +54,10 @@ internal partial class AutoFlash : Form {
    // adapters get every bundled INF except CH341PT.inf.
    if(d.Adapter=="")Note("USB驱动 未识别");else if(d.Key.Contains("VID_0403&")){if(d.NeedsDriver)Note("USB驱动 USBSER000");}else if(d.NeedsDriver)Note("USB驱动 "+d.Adapter.Split('|')[0]);
    if(d.NeedsDriver){
-    var i=await Task.Run<string>(delegate(){var root=Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);if(d.Key.Contains("VID_8086&PID_0B95")){state.Text="加速版已安装，请尝试重新插拔";return "";}var tools=Path.Combine(root,"source");var infs=Array.FindAll(Directory.GetFiles(Path.Combine(tools,"drivers"),"*.inf"),delegate(string name){if(d.Key.Contains("VID_0403&"))return Path.GetFileName(name).ToLowerInvariant()=="usbser.inf";return Path.GetFileName(name)!="CH341PT.inf";});if(infs.Length==0)return "未找到同梱驱动("+(d.Key.Contains("VID_0403&")?"USBSER000":d.Adapter.Split('|')[0])+")";string log="";foreach(string inf in infs){log+="驱动安装:"+Path.GetFileName(inf).ToUpperInvariant()+"\n"+Cli(tools,"-u install-default-driver -p "+Quote("drivers\\"+Path.GetFileName(inf)))+"\n";}return log+"DriverDone";});
+    var installOutput=await Task.Run<string>(delegate(){var root=Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);if(d.Key.Contains("VID_8086&PID_0B95")){state.Text="加速版已安装，请尝试重新插拔";return "";}var tools=Path.Combine(root,"source");var infs=Array.FindAll(Directory.GetFiles(Path.Combine(tools,"drivers"),"*.inf"),delegate(string name){if(d.Key.Contains("VID_0403&"))return Path.GetFileName(name).ToLowerInvariant()=="usbser.inf";return Path.GetFileName(name)!="CH341PT.inf";});if(infs.Length==0)return "未找到同梱驱动("+(d.Key.Contains("VID_0403&")?"USBSER000":d.Adapter.Split('|')[0])+")";string log="";foreach(string inf in infs){log+="驱动安装:"+Path.GetFileName(inf).ToUpperInvariant()+"\n"+Cli(tools,"-u install-default-driver -p "+Quote("drivers\\"+Path.GetFileName(inf)))+"\n";}return log+"DriverDone";});
     // A failure message is shown in the status line only for a manual install. The "accelerated
     // version installed" hint is never surfaced there; automatic runs just note a failure.
-    if(i!=""&&!i.EndsWith("DriverDone",StringComparison.Ordinal)){bool a=manual&&!i.StartsWith("加速版已安装");log.AppendText(i);state.Text=a?i:"";Note(a?i:"驱动安装失败");}else if(i.EndsWith("DriverDone",StringComparison.Ordinal)){log.AppendText("安装成功\n");state.Text="驱动安装成功！";Note("驱动安装成功");}else if(manual){log.AppendText("USB已正常\n");state.Text="驱动无需安装！";Note("驱动无需安装");}}
+    if(installOutput!=""&&!installOutput.EndsWith("DriverDone",StringComparison.Ordinal)){bool showFailure=manual&&!installOutput.StartsWith("加速版已安装");log.AppendText(installOutput);state.Text=showFailure?installOutput:"";Note(showFailure?installOutput:"驱动安装失败");}else if(installOutput.EndsWith("DriverDone",StringComparison.Ordinal)){log.AppendText("安装成功\n");state.Text="驱动安装成功！";Note("驱动安装成功");}else if(manual){log.AppendText("USB已正常\n");state.Text="驱动无需安装！";Note("驱动无需安装");}}
     else if(manual){log.AppendText("USB已正常\n");state.Text="驱动无需安装！";Note("驱动无需安装");}
   }catch(Exception e){state.Text="";Note(e.Message);}
   // The half-second pause gives the newly bound driver time before the automatic chip read.
@@ -113,10 +113,10 @@ internal partial class AutoFlash : Form {
     }
     // CH347 counts as driven when its service name contains CH341 or CH347. The 0403 adapters need
     // the WinUSB service, and on a composite device only interface 00 counts.
-    bool winusbIsUsable=adapter=="CH347"
+    bool driverUsable=adapter=="CH347"
       ?(service.ToUpperInvariant().Contains("CH341")||service.ToUpperInvariant().Contains("CH347"))
       :(string.Equals(service,"WinUSB",StringComparison.OrdinalIgnoreCase)&&(!composite||key.Contains("&MI_00")));
-    if(winusbIsUsable)driven.Add(owner);
+    if(driverUsable)driven.Add(owner);
     if(!composite)devices[key]=new Device{Key=key,Adapter=adapter,NeedsDriver=true};
    }
   }finally{SetupDiDestroyDeviceInfoList(set);}
@@ -162,10 +162,9 @@ internal partial class AutoFlash : Form {
  void KeepSourceClick(object o,EventArgs x){ResetDeletionChoice();}
  void DeleteSourceChanged(object o,EventArgs x){deletionAuthorized=deleteSource.Checked;}
  void SendWechatClick(object o,EventArgs x){
-   Func<string[]> provider=null;
    if(qrWindow!=null&&!qrWindow.IsDisposed){qrWindow.BringToFront();return;}
    // The provider returns null until ready, so the window never sees a stale DNA or chip model.
-   try{qrWindow=new EmbeddedWeChat(provider??(provider=delegate{return ready?new string[]{currentDna,Model(chip).ToUpper()}:null;}));qrWindow.OpenBeside(this);}
+   try{qrWindow=new EmbeddedWeChat(delegate{return ready?new string[]{currentDna,Model(chip).ToUpper()}:null;});qrWindow.OpenBeside(this);}
    catch(Exception){state.Text="内嵌微信窗口启动失败，请重新打开。";}
  }
  void MoreToolsClick(object o,EventArgs x){
@@ -195,6 +194,6 @@ internal partial class AutoFlash : Form {
  }
  void ThemeChanged(){UpdateDnaButtonColor();UpdateSpeedActions();}
  void LogTimerTick(object o,EventArgs x){FlushNotes(false);}
- void FormClosedCleanup(object o,FormClosedEventArgs x){logTimer.Stop();logTimer.Dispose();driverStateTimer.Stop();driverStateTimer.Dispose();speedPortTimer.Stop();speedPortTimer.Dispose();(timer).Stop();(timer).Dispose();if(qrWindow!=null&&!qrWindow.IsDisposed)qrWindow.Close();}
+ void FormClosedCleanup(object o,FormClosedEventArgs x){logTimer.Stop();logTimer.Dispose();driverStateTimer.Stop();driverStateTimer.Dispose();speedPortTimer.Stop();speedPortTimer.Dispose();timer.Stop();timer.Dispose();if(qrWindow!=null&&!qrWindow.IsDisposed)qrWindow.Close();}
  static string SpeedDesktopShortcut(){return SpeedTools.DesktopShortcut();}
 }

@@ -95,8 +95,7 @@ internal partial class AutoFlash : Form
             SpeedPortDetector.Result result=await Task.Run(delegate
             {
                 installed=SpeedPortDetector.DriverInstalled();
-                SpeedPortDetector.Result current=SpeedPortDetector.Read();
-                return current;
+                return SpeedPortDetector.Read();
             });
             if(IsDisposed) return;
             // The driver counts as installed when any port is ready, or when nothing is connected

@@ -75,7 +75,7 @@ internal partial class AutoFlash : Form
         // A forced Tick reads DNA again before the rescue. Tick sets busy itself, so busy is only
         // taken here afterwards.
         await Tick(true);
-        if(!ready)return;busy=true;ControlsBusy(true);bool done=false,completionClaimed=false;
+        if(!ready)return;busy=true;ControlsBusy(true);bool flashStarted=false,completionClaimed=false;
         try{
             try{
                 int idx=Array.FindIndex(rescueRadios,r=>r.Checked);uint target=RescueTarget(idx,chip);byte[] rescueData=RescueData(target);
@@ -85,9 +85,9 @@ internal partial class AutoFlash : Form
                 string fileName="rescue-"+Model(target)+".bin";
                 activeFirmwareName=fileName;System.IO.File.WriteAllBytes(Path.Combine(root,fileName),rescueData);
                 ClearNotes();Note("自动匹配救命固件："+Model(chip).ToUpper()+"；DNA："+currentDna);
-                // done marks that flashing has begun. From here a failure reports an unfinished
+                // Once flashing has begun, a failure reports an unfinished
                 // burn and stops progress instead of reporting that nothing started.
-                cancelRequested=false;flashing=true;cancel.Enabled=true;BeginProgress();done=true;state.Text="正在刷入出厂开机救命固件，请勿断电或拔线…";
+                cancelRequested=false;flashing=true;cancel.Enabled=true;BeginProgress();flashStarted=true;state.Text="正在刷入出厂开机救命固件，请勿断电或拔线…";
                 // The write script names firmware.bin, so the rescue image file name is put in its
                 // place.
                 string raw=await BurnWithRecovery(WriteScript(adapter,chip,currentDna).Replace("firmware.bin",activeFirmwareName));
@@ -97,8 +97,8 @@ internal partial class AutoFlash : Form
                 }
                 // Completion is claimed only when the result was not marked unverified.
                 completionClaimed=!completionUnverified;
-            }catch(Exception ex){ready=false;copy.Enabled=false;state.Text=done?"烧录未完成":"未开始烧录";Note(ex.Message);retryAt=DateTime.MaxValue;}
-            finally{cancel.Enabled=false;if(completionClaimed)CompleteProgress();else if(done&&completionUnverified)CompleteUnverified();else if(done)StopProgress();else burnStage.Text="未开始烧录";flashing=false;}
+            }catch(Exception ex){ready=false;copy.Enabled=false;state.Text=flashStarted?"烧录未完成":"未开始烧录";Note(ex.Message);retryAt=DateTime.MaxValue;}
+            finally{cancel.Enabled=false;if(completionClaimed)CompleteProgress();else if(flashStarted&&completionUnverified)CompleteUnverified();else if(flashStarted)StopProgress();else burnStage.Text="未开始烧录";flashing=false;}
             await FinishCloudSession();
         }finally{busy=false;ResetDeletionChoice();ControlsBusy(false);}
     }

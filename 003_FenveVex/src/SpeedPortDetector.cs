@@ -173,10 +173,10 @@ internal static class SpeedPortDetector
                         uint parent;
                         if (CM_Get_Parent(out parent, info.DevInst, 0) == 0)
                         {
-                            var pid = new StringBuilder(1024);
+                            var parentDevice = new StringBuilder(1024);
                             // If the parent lookup fails, the interface id stays as its own key,
                             // and that interface is then counted as a separate port.
-                            if (CM_Get_Device_ID(parent, pid, 1024, 0) == 0) key = pid.ToString();
+                            if (CM_Get_Device_ID(parent, parentDevice, 1024, 0) == 0) key = parentDevice.ToString();
                         }
                     }
                     // SPDRP_SERVICE = 4
