@@ -27,7 +27,7 @@ internal static class PortableBrowser
         catch (WebView2RuntimeNotFoundException) { }
 
         string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DmaAuto", "Browser", Version);
-        string runtime = Path.Combine(root, "Microsoft.WebView2.FixedVersionRuntime.152.0.4191.62.x64");
+        string runtime = Path.Combine(root, "Microsoft.WebView2.FixedVersionRuntime." + Version + ".x64");
         // The "complete" marker is written only after the move succeeds, so a runtime folder
         // without it is treated as unfinished and fetched again.
         if (File.Exists(Path.Combine(root, "complete")) && File.Exists(Path.Combine(runtime, "msedgewebview2.exe"))) return runtime;
@@ -107,7 +107,7 @@ internal static class PortableBrowser
                 }
             });
             cancel.ThrowIfCancellationRequested();
-            string extracted = Path.Combine(unpack, "Microsoft.WebView2.FixedVersionRuntime.152.0.4191.62.x64");
+            string extracted = Path.Combine(unpack, "Microsoft.WebView2.FixedVersionRuntime." + Version + ".x64");
             if (!File.Exists(Path.Combine(extracted, "msedgewebview2.exe"))) throw new Exception("浏览器包不完整。");
             Directory.CreateDirectory(root);
             // If another run already moved a runtime into place, it is kept and this copy is

@@ -41,27 +41,27 @@ internal sealed class XgtEngine : IDisposable {
   internal sealed class Backups { public Dictionary<string, Dictionary<string, object>> items = new Dictionary<string, Dictionary<string, object>>(); }
 
   static string Under(Environment.SpecialFolder folder, string sub) { string root = Environment.GetFolderPath(folder); return string.IsNullOrEmpty(root) ? "" : Path.Combine(root, sub); }
-  static string L(string sub) { return Under(Environment.SpecialFolder.LocalApplicationData, sub); }
-  static string W(string sub) { return Under(Environment.SpecialFolder.Windows, sub); }
+  static string LocalData(string sub) { return Under(Environment.SpecialFolder.LocalApplicationData, sub); }
+  static string WindowsFolder(string sub) { return Under(Environment.SpecialFolder.Windows, sub); }
   static string Drive(string sub) { string drive = Environment.GetEnvironmentVariable("SystemDrive"); return string.IsNullOrEmpty(drive) ? "" : Path.Combine(drive + "\\", sub); }
 
   static readonly Cache[] catalogue = {
     new Cache("temp_user", "用户临时文件", Path.GetTempPath(), "", false, "*"),
-    new Cache("temp_system", "系统临时文件", W("Temp"), "", true, "*"),
-    new Cache("browser", "浏览器缓存", L(@"Google\Chrome\User Data\Default\Cache"), L(@"Microsoft\Edge\User Data\Default\Cache") + ";" + L(@"Mozilla\Firefox\Profiles") + ";" + L(@"360Chrome\Chrome\User Data\Default\Cache"), false, "*"),
-    new Cache("shader", "显卡着色器缓存", L("D3DSCache"), L(@"NVIDIA\DXCache") + ";" + L(@"NVIDIA\GLCache") + ";" + L(@"AMD\DxCache") + ";" + L(@"Intel\ShaderCache"), false, "*"),
-    new Cache("thumbnails", "缩略图缓存", L(@"Microsoft\Windows\Explorer"), "", false, "thumbcache_*.db;iconcache_*.db"),
+    new Cache("temp_system", "系统临时文件", WindowsFolder("Temp"), "", true, "*"),
+    new Cache("browser", "浏览器缓存", LocalData(@"Google\Chrome\User Data\Default\Cache"), LocalData(@"Microsoft\Edge\User Data\Default\Cache") + ";" + LocalData(@"Mozilla\Firefox\Profiles") + ";" + LocalData(@"360Chrome\Chrome\User Data\Default\Cache"), false, "*"),
+    new Cache("shader", "显卡着色器缓存", LocalData("D3DSCache"), LocalData(@"NVIDIA\DXCache") + ";" + LocalData(@"NVIDIA\GLCache") + ";" + LocalData(@"AMD\DxCache") + ";" + LocalData(@"Intel\ShaderCache"), false, "*"),
+    new Cache("thumbnails", "缩略图缓存", LocalData(@"Microsoft\Windows\Explorer"), "", false, "thumbcache_*.db;iconcache_*.db"),
     new Cache("wer", "错误报告", Under(Environment.SpecialFolder.CommonApplicationData, @"Microsoft\Windows\WER"), "", true, "*"),
-    new Cache("delivery_optimization", "传递优化缓存", W(@"SoftwareDistribution\DeliveryOptimization"), "", true, "*"),
-    new Cache("windows_update", "更新下载缓存", W(@"SoftwareDistribution\Download"), "", true, "*"),
-    new Cache("logs", "系统日志", W("Logs"), "", true, "*.log;*.etl"),
-    new Cache("crash_dumps", "程序崩溃转储", L("CrashDumps"), "", false, "*.dmp"),
-    new Cache("memory_dumps", "系统内存转储", W("Minidump"), "", true, "*.dmp"),
-    new Cache("font_cache", "字体缓存", W(@"ServiceProfiles\LocalService\AppData\Local\FontCache"), "", true, "*.dat"),
+    new Cache("delivery_optimization", "传递优化缓存", WindowsFolder(@"SoftwareDistribution\DeliveryOptimization"), "", true, "*"),
+    new Cache("windows_update", "更新下载缓存", WindowsFolder(@"SoftwareDistribution\Download"), "", true, "*"),
+    new Cache("logs", "系统日志", WindowsFolder("Logs"), "", true, "*.log;*.etl"),
+    new Cache("crash_dumps", "程序崩溃转储", LocalData("CrashDumps"), "", false, "*.dmp"),
+    new Cache("memory_dumps", "系统内存转储", WindowsFolder("Minidump"), "", true, "*.dmp"),
+    new Cache("font_cache", "字体缓存", WindowsFolder(@"ServiceProfiles\LocalService\AppData\Local\FontCache"), "", true, "*.dat"),
     new Cache("recycle", "回收站", Drive("$Recycle.Bin"), "", true, "*"),
     new Cache("windows_old", "旧系统文件", Drive("Windows.old"), "", true, "*"),
-    new Cache("installer", "安装程序缓存", W("Installer"), "", true, "readonly:*"),
-    new Cache("prefetch", "预读取文件", W("Prefetch"), "", true, "readonly:*.pf"),
+    new Cache("installer", "安装程序缓存", WindowsFolder("Installer"), "", true, "readonly:*"),
+    new Cache("prefetch", "预读取文件", WindowsFolder("Prefetch"), "", true, "readonly:*.pf"),
     new Cache("pagefile_info", "页面文件", Drive(""), "", true, "readonly:pagefile.sys;swapfile.sys")
   };
   internal static Cache[] Caches() { return catalogue; }
@@ -83,10 +83,10 @@ internal sealed class XgtEngine : IDisposable {
   };
 
   static Dictionary<string, object> Enabled(bool value) { return Obj("enabled", value); }
-  const string MM = "@{enabled=[bool](Get-MMAgent).{0}} | ConvertTo-Json -Compress";
+  const string MMAgentQuery = "@{enabled=[bool](Get-MMAgent).{0}} | ConvertTo-Json -Compress";
   internal static readonly Dictionary<string, Extra> Extras = new Dictionary<string, Extra> {
-    { "memory_compression", new Extra { Name = "关闭内存压缩", Read = MM.Replace("{0}", "MemoryCompression"), Apply = "Disable-MMAgent -MemoryCompression", Restore = "if ($enabled) { Enable-MMAgent -MemoryCompression } else { Disable-MMAgent -MemoryCompression }", Target = Enabled(false) } },
-    { "page_combining", new Extra { Name = "关闭内存页合并", Read = MM.Replace("{0}", "PageCombining"), Apply = "Disable-MMAgent -PageCombining", Restore = "if ($enabled) { Enable-MMAgent -PageCombining } else { Disable-MMAgent -PageCombining }", Target = Enabled(false) } },
+    { "memory_compression", new Extra { Name = "关闭内存压缩", Read = MMAgentQuery.Replace("{0}", "MemoryCompression"), Apply = "Disable-MMAgent -MemoryCompression", Restore = "if ($enabled) { Enable-MMAgent -MemoryCompression } else { Disable-MMAgent -MemoryCompression }", Target = Enabled(false) } },
+    { "page_combining", new Extra { Name = "关闭内存页合并", Read = MMAgentQuery.Replace("{0}", "PageCombining"), Apply = "Disable-MMAgent -PageCombining", Restore = "if ($enabled) { Enable-MMAgent -PageCombining } else { Disable-MMAgent -PageCombining }", Target = Enabled(false) } },
     { "pagefile", new Extra { Name = "页面文件交给系统管理", Read = "@{enabled=[bool](Get-CimInstance Win32_ComputerSystem).AutomaticManagedPagefile} | ConvertTo-Json -Compress", Apply = "Get-CimInstance Win32_ComputerSystem | Set-CimInstance -Property @{AutomaticManagedPagefile=$true}", Restore = "Get-CimInstance Win32_ComputerSystem | Set-CimInstance -Property @{AutomaticManagedPagefile=$enabled}", Target = Enabled(true) } },
     { "adapter_power", new Extra { Name = "网卡不允许节能关闭", Read = "@{enabled=[bool](Get-NetAdapterPowerManagement -Name * | Where-Object { $_.AllowComputerToTurnOffDevice -eq 'Enabled' })} | ConvertTo-Json -Compress", Apply = "Disable-NetAdapterPowerManagement -Name * -NoRestart", Restore = "if ($enabled) { Enable-NetAdapterPowerManagement -Name * -NoRestart } else { Disable-NetAdapterPowerManagement -Name * -NoRestart }", Target = Enabled(false) } },
     { "defrag_task", new Extra { Name = "关闭计划磁盘整理", Read = "@{enabled=(Get-ScheduledTask -TaskPath '\\Microsoft\\Windows\\Defrag\\' -TaskName 'ScheduledDefrag').State -ne 'Disabled'} | ConvertTo-Json -Compress", Apply = "Disable-ScheduledTask -TaskPath '\\Microsoft\\Windows\\Defrag\\' -TaskName 'ScheduledDefrag' | Out-Null", Restore = "if ($enabled) { Enable-ScheduledTask -TaskPath '\\Microsoft\\Windows\\Defrag\\' -TaskName 'ScheduledDefrag' | Out-Null } else { Disable-ScheduledTask -TaskPath '\\Microsoft\\Windows\\Defrag\\' -TaskName 'ScheduledDefrag' | Out-Null }", Target = Enabled(false) } },
@@ -382,7 +382,7 @@ internal sealed class XgtEngine : IDisposable {
   static string ReportText(string name, object value, Dictionary<string, object> outcome, string failure) {
     var q = Get(value, "quick") ?? value;
     var text = new StringBuilder();
-    text.AppendLine("香菇·副机优化 结果报告").AppendLine("任务：" + name).AppendLine("时间：" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")).AppendLine("结果：" + outcome["title"]);
+    text.AppendLine("香菇·副机优化 结果报告").AppendLine("任务：" + name).AppendLine("时间：" + DateTime.Now.ToString("yyyy-MMAgentQuery-dd HH:mm:ss")).AppendLine("结果：" + outcome["title"]);
     foreach (var s in List(Get(q, "stages"))) text.AppendLine("· " + Get(s, "name") + "：" + Get(s, "status"));
     var cleanup = Get(q, "cleanup");
     if (cleanup != null) text.AppendLine("清理文件：" + Get(cleanup, "deleted") + " 个，释放 " + Math.Round(Convert.ToDouble(Get(cleanup, "bytes")) / 1048576, 1) + " MB");
