@@ -85,8 +85,8 @@ internal partial class AutoFlash : Form
                 string fileName="rescue-"+Model(target)+".bin";
                 activeFirmwareName=fileName;System.IO.File.WriteAllBytes(Path.Combine(root,fileName),rescueData);
                 ClearNotes();Note("自动匹配救命固件："+Model(chip).ToUpper()+"；DNA："+currentDna);
-                // Once flashing has begun, a failure reports an unfinished
-                // burn and stops progress instead of reporting that nothing started.
+                // Once flashing has begun, a failure reports an unfinished burn and stops progress
+                // instead of reporting that nothing started.
                 cancelRequested=false;flashing=true;cancel.Enabled=true;BeginProgress();flashStarted=true;state.Text="正在刷入出厂开机救命固件，请勿断电或拔线…";
                 // The write script names firmware.bin, so the rescue image file name is put in its
                 // place.

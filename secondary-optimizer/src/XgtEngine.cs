@@ -382,7 +382,7 @@ internal sealed class XgtEngine : IDisposable {
   static string ReportText(string name, object value, Dictionary<string, object> outcome, string failure) {
     var q = Get(value, "quick") ?? value;
     var text = new StringBuilder();
-    text.AppendLine("香菇·副机优化 结果报告").AppendLine("任务：" + name).AppendLine("时间：" + DateTime.Now.ToString("yyyy-MMAgentQuery-dd HH:mm:ss")).AppendLine("结果：" + outcome["title"]);
+    text.AppendLine("香菇·副机优化 结果报告").AppendLine("任务：" + name).AppendLine("时间：" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")).AppendLine("结果：" + outcome["title"]);
     foreach (var s in List(Get(q, "stages"))) text.AppendLine("· " + Get(s, "name") + "：" + Get(s, "status"));
     var cleanup = Get(q, "cleanup");
     if (cleanup != null) text.AppendLine("清理文件：" + Get(cleanup, "deleted") + " 个，释放 " + Math.Round(Convert.ToDouble(Get(cleanup, "bytes")) / 1048576, 1) + " MB");
